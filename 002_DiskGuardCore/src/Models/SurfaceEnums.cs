@@ -1,0 +1,63 @@
+/*
+ * Enumerations that classify drives and volumes for the health models. The first member of each is
+ * Unknown, so it is the zero default. In the alert rules, MediaKind and BusKind together pick the
+ * temperature limit.
+ */
+namespace DiskGuard.Core.Models;
+
+/// <summary>Drive media type, taken from the storage device (not from vendor strings).</summary>
+public enum MediaKind
+{
+    Unknown,
+    /// <summary>
+    /// Only Hdd on a non-NVMe bus gets the HDD temperature limit. Unknown and Ssd get the SSD
+    /// limit.
+    /// </summary>
+    Hdd,
+    Ssd,
+}
+
+/// <summary>Bus/interface type of a drive.</summary>
+public enum BusKind
+{
+    Unknown,
+    Ata,
+    /// <summary>
+    /// Nvme forces the SSD temperature limit even when the media kind reads Hdd.
+    /// </summary>
+    Nvme,
+    Raid,
+    Sas,
+    Scsi,
+    Usb,
+    Sd,
+}
+
+/// <summary>A volume's BitLocker state (only ever populated on Windows).</summary>
+public enum BitLockerState
+{
+    Unknown,
+    Off,
+    On,
+    Locked,
+}
+
+/// <summary>
+/// Where a drive stands on INSIDER-level monitoring (ADR-0002 "Surface Pro drives" —
+/// honest empty state). <see cref="Detected"/> means readings are available; the other
+/// values carry why a Surface machine's drives read nothing, so the UI can show a
+/// specific, actionable note instead of zeros.
+/// </summary>
+public enum ReadabilityStatus
+{
+    /// <summary>Detected as a Microsoft Surface; nothing readable known to block.</summary>
+    Unknown,
+    /// <summary>SMART attributes readable, no blocker known.</summary>
+    Detected,
+    /// <summary>Surface Warranty Mode is active — Windows withholds SMART.</summary>
+    WarrantyActive,
+    /// <summary>Not elevated; Windows withholds SMART from unelevated processes.</summary>
+    NeedsElevation,
+    /// <summary>The drive class is not exposed by the Windows stack at all.</summary>
+    NotExposed,
+}

@@ -1,0 +1,92 @@
+/*
+ * Holds the identity and capability fields of a storage device, together with helpers that turn
+ * raw storage-query values into them. MapBus folds the numeric bus type into the smaller BusKind
+ * set, merging related codes and sending unlisted ones to Other. ReadString pulls an ASCII string
+ * out of a descriptor buffer at a stored offset.
+ */
+using System.Runtime.InteropServices;
+using System.Text;
+using DiskGuard.Core.Models;
+using DiskGuard.Hardware.Interop;
+using Microsoft.Extensions.Logging;
+using Microsoft.Win32.SafeHandles;
+
+namespace DiskGuard.Hardware.Detection;
+
+/// <summary>
+/// Identity and capability data read from <c>IOCTL_STORAGE_QUERY_PROPERTY</c>.
+/// </summary>
+public sealed record StorageDeviceInfo
+{
+    public string? Vendor { get; init; }
+    public string? Product { get; init; }
+    public string? Revision { get; init; }
+    public string? SerialNumber { get; init; }
+
+    /// <summary>The raw <c>STORAGE_BUS_TYPE</c> value, mapped to <see cref="DiskGuard.Core.Models.BusKind"/>.</summary>
+    public int RawBusType { get; init; }
+    /// <summary>
+    /// Derived from RawBusType by MapBus: 0x11 maps to Nvme, while an unlisted code such as 0x09
+    /// maps to Other.
+    /// </summary>
+    public BusKind Bus { get; init; }
+
+    /// <summary>Whether the media is removable.</summary>
+    public bool Removable { get; init; }
+
+    public long Length { get; init; }
+
+    /// <summary>Distinguishes a rotating platter from flash.</summary>
+    public bool? IncursSeekPenalty { get; init; }
+
+    public bool? TrimEnabled { get; init; }
+    public bool? WriteCacheEnabled { get; init; }
+
+    /// <summary>The adapter's own bus type, when storage exposes adapter descriptors.</summary>
+    public int? AdapterBusType { get; init; }
+}
+
+/// <summary>
+/// Maps and reads the <c>STORAGE_*_DESCRIPTOR</c> structures.
+/// </summary>
+internal static class StorageDescriptors
+{
+    /// <summary>
+    /// Maps a <c>STORAGE_BUS_TYPE</c> to a <see cref="DiskGuard.Core.Models.BusKind"/>.
+    /// </summary>
+    public static BusKind MapBus(int busType) => busType switch
+    {
+        0x01 => BusKind.Scsi,
+        0x02 or 0x03 => BusKind.Ata,
+        0x07 => BusKind.Usb,
+        0x08 => BusKind.Raid,
+        0x0A => BusKind.Sas,
+        0x0B => BusKind.Sata,
+        0x0C or 0x0D => BusKind.Sd,
+        0x0E or 0x0F => BusKind.Virtual,
+        0x10 => BusKind.Spaces,
+        0x11 => BusKind.Nvme,
+        0x00 => BusKind.Unknown,
+        _ => BusKind.Other
+    };
+
+    /// <summary>
+    /// A descriptor offset of zero means the string is absent, so zero, negative offsets and
+    /// offsets past the buffer all give null.
+    /// </summary>
+    private static string? ReadString(byte[] buffer, int offset)
+    {
+        if (offset <= 0 || offset >= buffer.Length)
+            return null;
+
+        // The string ends at the first zero byte. If there is none, it runs to the end of the
+        // buffer.
+        int end = Array.IndexOf(buffer, (byte)0, offset);
+        if (end < 0)
+            end = buffer.Length;
+
+        // Padding spaces are trimmed, and a string made only of spaces becomes null.
+        string value = Encoding.ASCII.GetString(buffer, offset, end - offset).Trim();
+        return value.Length == 0 ? null : value;
+    }
+}
