@@ -162,7 +162,7 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
 
     /// <summary>The connection decides which command carries an ATA request.</summary>
     private static IAtaTransport[] TransportsFor(BusKind bus) =>
-        bus is BusKind.Usb or BusKind.Sd ? UsbTransports : NativeTransports;
+        bus is BusKind.Usb or BusKind.SdCard ? UsbTransports : NativeTransports;
 
     /// <summary>
     /// The context owns the handle, so disposing it closes the handle.

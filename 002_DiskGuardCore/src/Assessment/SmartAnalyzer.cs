@@ -357,7 +357,7 @@ public static class SmartAnalyzer
         Add("nvme_critical_warning", warning, 1,
             new DecodedValue { Kind = DecodedKind.Flags, Number = warning },
             warning != 0 ? Severity.Critical : Severity.Ok,
-            warning != 0 ? AssessmentReason.ControllerWarningBits : AssessmentReason.None);
+            warning != 0 ? AssessmentReason.CriticalWarningSet : AssessmentReason.None);
 
         // If the composite temperature cannot be converted, it is graded Ok and shown as vendor
         // specific rather than as a temperature.
@@ -398,23 +398,23 @@ public static class SmartAnalyzer
         Add("nvme_power_on_hours", n.PowerOnHours, 16, DecodedValue.HoursOf(n.PowerOnHours));
         Add("nvme_unsafe_shutdowns", n.UnsafeShutdowns, 16, DecodedValue.CountOf(n.UnsafeShutdowns),
             n.UnsafeShutdowns > 0 ? Severity.Info : Severity.Ok,
-            n.UnsafeShutdowns > 0 ? AssessmentReason.UnsafeShutdowns : AssessmentReason.None);
+            n.UnsafeShutdowns > 0 ? AssessmentReason.CountAboveZero : AssessmentReason.None);
         // Any media error at all raises Caution, while unsafe shutdowns and error log entries only
         // reach Info.
         Add("nvme_media_errors", n.MediaErrors, 16, DecodedValue.CountOf(n.MediaErrors),
             n.MediaErrors > 0 ? Severity.Caution : Severity.Ok,
-            n.MediaErrors > 0 ? AssessmentReason.MediaErrors : AssessmentReason.None);
+            n.MediaErrors > 0 ? AssessmentReason.CountAboveZero : AssessmentReason.None);
         Add("nvme_error_log_entries", n.ErrorLogEntries, 16, DecodedValue.CountOf(n.ErrorLogEntries),
             n.ErrorLogEntries > 0 ? Severity.Info : Severity.Ok,
-            n.ErrorLogEntries > 0 ? AssessmentReason.UnsafeShutdowns : AssessmentReason.None);
+            n.ErrorLogEntries > 0 ? AssessmentReason.CountAboveZero : AssessmentReason.None);
         Add("nvme_warning_temp_time", n.WarningTemperatureTimeMinutes, 4, DecodedValue.MinutesOf(n.WarningTemperatureTimeMinutes),
             n.WarningTemperatureTimeMinutes > 0 ? Severity.Info : Severity.Ok,
-            n.WarningTemperatureTimeMinutes > 0 ? AssessmentReason.TimeInWarning : AssessmentReason.None);
+            n.WarningTemperatureTimeMinutes > 0 ? AssessmentReason.TimeAboveWarningTemperature : AssessmentReason.None);
         // Any time spent above the critical limit gives Watch, one step above the Info given for
         // time above the warning limit.
         Add("nvme_critical_temp_time", n.CriticalTemperatureTimeMinutes, 4, DecodedValue.MinutesOf(n.CriticalTemperatureTimeMinutes),
             n.CriticalTemperatureTimeMinutes > 0 ? Severity.Watch : Severity.Ok,
-            n.CriticalTemperatureTimeMinutes > 0 ? AssessmentReason.TimeInCritical : AssessmentReason.None);
+            n.CriticalTemperatureTimeMinutes > 0 ? AssessmentReason.TimeAboveCriticalTemperature : AssessmentReason.None);
 
         // Extra sensors go to the metrics as a list as well as into the table.
         var extra = new List<(int Number, int Celsius)>();

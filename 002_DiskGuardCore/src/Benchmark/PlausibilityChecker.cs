@@ -92,10 +92,10 @@ public static class PlausibilityChecker
         // lanes falls through to None.
         var (basis, label, reported, floor) = (link, isSpinning, drive.Bus) switch
         {
-            (_, true, _) => (ExpectationBasis.Heuristic, link?.CurrentLabel, (double?)null, (double?)HardDiskMinimumMBps),
+            (_, true, _) => (ExpectationBasis.HardDisk, link?.CurrentLabel, (double?)null, (double?)HardDiskMinimumMBps),
 
             (_, false, BusKind.Usb) when drive.Media == MediaKind.Ssd =>
-                (ExpectationBasis.UsbSsdHeuristic, (string?)null, (double?)null, (double?)UsbSsdMinimumMBps),
+                (ExpectationBasis.UsbSsd, (string?)null, (double?)null, (double?)UsbSsdMinimumMBps),
 
             // Unknown media off the NVMe bus: nothing reasonable to assume.
             (_, _, not BusKind.Nvme) when drive.Media == MediaKind.Unknown =>
@@ -205,37 +205,4 @@ public static class PlausibilityChecker
             r.FirstQuarterMBps is > 0 &&
             r.LastQuarterMBps is { } last && r.FirstQuarterMBps is { } first && last < first * 0.5);
     }
-}
-
-/// <summary>Which yardstick a result was compared against.</summary>
-public enum ExpectationBasis
-{
-    /// <summary>Nothing reasonable was available to compare against.</summary>
-    None,
-
-    /// <summary>The negotiated PCIe link.</summary>
-    PcieLink,
-
-    /// <summary>The negotiated SATA link.</summary>
-    SataLink,
-
-    /// <summary>A conservative floor for a spinning disk.</summary>
-    Heuristic,
-
-    /// <summary>A conservative floor for a USB-attached SSD.</summary>
-    UsbSsdHeuristic,
-}
-
-/// <summary>
-/// Possible reasons a result fell short. More than one may apply at once, and
-/// none is asserted as the actual cause.
-/// </summary>
-public enum PlausibilityCause
-{
-    ReducedLink,
-    BackgroundActivity,
-    ThermalThrottling,
-    SlcCacheExhausted,
-    UsbAdapter,
-    NearlyFull,
 }

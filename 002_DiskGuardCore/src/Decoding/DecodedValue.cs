@@ -29,6 +29,9 @@ public enum DecodedKind
     /// <summary>Three packed 16-bit fields.</summary>
     Packed16,
 
+    /// <summary>Status or feature bits rather than a count.</summary>
+    Flags,
+
     /// <summary>No recognized layout — report as opaque.</summary>
     VendorSpecific,
 }

@@ -43,13 +43,13 @@ public static class ConfigurationChecker
         var link = drive.Identity?.Link;
         if (link is not null && link.IsDegraded)
         {
-            // A PCIe link always maps to LinkDegraded, whatever the bus. Any other degraded link
-            // maps to SuspectedUsbBridgeLimit on USB and to InterfaceDowngraded otherwise.
-            var kind = link.Kind == InterfaceLink.LinkKind.PcieLink ? FindingKind.LinkDegraded
-                     : drive.Bus == BusKind.Usb ? FindingKind.SuspectedUsbBridgeLimit
-                     : FindingKind.InterfaceDowngraded;
-            // Only the USB bridge case is lowered to Watch. The other two kinds are Warning.
-            results.Add(new ConfigFinding(kind, kind == FindingKind.SuspectedUsbBridgeLimit ? Severity.Watch : Severity.Warning)
+            // A PCIe link always maps to PcieLinkReduced, whatever the bus. Any other degraded link
+            // maps to SataLinkBelowMaxUsb on USB and to SataLinkBelowMax otherwise.
+            var kind = link.Kind == LinkKind.Pcie ? FindingKind.PcieLinkReduced
+                     : drive.Bus == BusKind.Usb ? FindingKind.SataLinkBelowMaxUsb
+                     : FindingKind.SataLinkBelowMax;
+            // Only the USB bridge case is lowered to Watch. The other two kinds are Caution.
+            results.Add(new ConfigFinding(kind, kind == FindingKind.SataLinkBelowMaxUsb ? Severity.Watch : Severity.Caution)
             {
                 Current = link.CurrentLabel,
                 Maximum = link.MaxLabel

@@ -7,28 +7,6 @@ using DiskGuard.Core.Assessment;
 
 namespace DiskGuard.Core.Health;
 
-/// <summary>What produced an explicit factor (this one only, not a stable item identity).</summary>
-public enum FactorKind
-{
-    CriticalCounter,
-    SelfTestError,
-    WarningBit,
-    DeviceStatistic,
-    NoSmartData
-}
-
-/// <summary>One contribution to the score (SCORING.md explanation requirement).</summary>
-public sealed record HealthFactor(FactorKind Factor, int Deduction, Severity Severity)
-{
-    /// <summary>
-    /// Optional detail for the factor, left null where the factor kind does not use it.
-    /// </summary>
-    public string? CounterKey { get; init; }
-    public string? OldText { get; init; }
-    public string? CurrentText { get; init; }
-    public ulong? Increase { get; init; }
-}
-
 public sealed record HealthResult
 {
     /// <summary>Not meaningful when Status is Unknown — use that as the "no score" signal.</summary>
@@ -39,7 +17,7 @@ public sealed record HealthResult
     /// read without null checks.
     /// </summary>
     public IReadOnlyList<HealthFactor> Factors { get; init; } = Array.Empty<HealthFactor>();
-    public LifetimeEstimate Lifetime { get; init; } = LifetimeEstimate.Indeterminate;
+    public LifetimeEstimate? Lifetime { get; init; }
 
     /// <summary>Decoded critical counters by SCORING.md name (significant portion only).</summary>
     public IReadOnlyDictionary<string, ulong> Counters { get; init; } = new Dictionary<string, ulong>();

@@ -13,13 +13,6 @@ using System.Text.RegularExpressions;
 namespace DiskGuard.Core.Health;
 
 /// <summary>
-/// An estimated total-bytes-written rating for a drive model.
-/// </summary>
-/// <param name="Family">The marketing family, e.g. <c>SK hynix Gold P31</c>.</param>
-/// <param name="WarrantyTbw">The warranty TBW in terabytes, decimal (1 TB = 10^12 bytes).</param>
-public sealed record TbwEntry(string Family, int WarrantyTbw);
-
-/// <summary>
 /// The drive endurance database: warranty TBW ratings matched against the model string.
 /// </summary>
 /// <remarks>

@@ -126,7 +126,7 @@ public sealed record PhysicalDrive
     /// back than to silently skip devices that may work.
     /// </summary>
     public bool IsRaidOrVirtual => Bus is BusKind.Raid or BusKind.StorageSpaces
-        or BusKind.Tiered;
+        or BusKind.Virtual;
 
     /// <summary>
     /// Firmware revision for display. Prefers <see cref="Identity"/>.Firmware

@@ -5,43 +5,6 @@
  */
 namespace DiskGuard.Core.Models;
 
-/// <summary>Drive media type, taken from the storage device (not from vendor strings).</summary>
-public enum MediaKind
-{
-    Unknown,
-    /// <summary>
-    /// Only Hdd on a non-NVMe bus gets the HDD temperature limit. Unknown and Ssd get the SSD
-    /// limit.
-    /// </summary>
-    Hdd,
-    Ssd,
-}
-
-/// <summary>Bus/interface type of a drive.</summary>
-public enum BusKind
-{
-    Unknown,
-    Ata,
-    /// <summary>
-    /// Nvme forces the SSD temperature limit even when the media kind reads Hdd.
-    /// </summary>
-    Nvme,
-    Raid,
-    Sas,
-    Scsi,
-    Usb,
-    Sd,
-}
-
-/// <summary>A volume's BitLocker state (only ever populated on Windows).</summary>
-public enum BitLockerState
-{
-    Unknown,
-    Off,
-    On,
-    Locked,
-}
-
 /// <summary>
 /// Where a drive stands on INSIDER-level monitoring (ADR-0002 "Surface Pro drives" —
 /// honest empty state). <see cref="Detected"/> means readings are available; the other

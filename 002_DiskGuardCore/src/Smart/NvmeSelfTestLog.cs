@@ -10,22 +10,6 @@ namespace DiskGuard.Core.Smart;
 
 public enum SelfTestKind : byte { Short = 0x1, Extended = 0x2, VendorSpecific = 0xE, Other = 0xF }
 
-/// <summary>Device self-test result, from the low nibble of an entry's status byte.</summary>
-public enum SelfTestResult : byte
-{
-    Passed,
-    Aborted,
-    AbortedByReset,
-    AbortedByNamespaceRemoval,
-    AbortedByFormat,
-    FatalError,
-    FailedUnknownSegment,
-    FailedSegment,
-    AbortedUnknown,
-    AbortedSanitize,
-    Other,
-}
-
 public sealed record SelfTestEntry(
     SelfTestKind Kind, SelfTestResult Result, ulong PowerOnHours, byte SegmentNumber, ulong? FailingLba);
 

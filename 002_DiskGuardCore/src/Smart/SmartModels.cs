@@ -32,15 +32,6 @@ public enum NvmeCriticalWarning : byte
 	PersistentMemoryReadOnly = 32,
 }
 
-/// <summary>Kind of self-test.</summary>
-public enum SelfTestKind
-{
-	Short,
-	Extended,
-	VendorSpecific,
-	Other,
-}
-
 /// <summary>Result of a self-test.</summary>
 public enum SelfTestResult
 {

@@ -14,7 +14,7 @@ public sealed record SmartReport
     /// Set to local time when the record is created, unless the caller supplies a value.
     /// </summary>
     public DateTimeOffset Timestamp { get; init; } = DateTimeOffset.Now;
-    public IReadOnlyList<AtaSmartAttribute> Ata { get; init; } = [];
+    public IReadOnlyList<AtaSmartAttribute>? Ata { get; init; }
     public NvmeHealthLog? Nvme { get; init; }
     public NvmeErrorLogSummary? NvmeErrors { get; init; }
     public NvmeSelfTestLog? NvmeSelfTests { get; init; }

@@ -62,9 +62,9 @@ internal static class StorageDescriptors
         0x08 => BusKind.Raid,
         0x0A => BusKind.Sas,
         0x0B => BusKind.Sata,
-        0x0C or 0x0D => BusKind.Sd,
+        0x0C or 0x0D => BusKind.SdCard,
         0x0E or 0x0F => BusKind.Virtual,
-        0x10 => BusKind.Spaces,
+        0x10 => BusKind.StorageSpaces,
         0x11 => BusKind.Nvme,
         0x00 => BusKind.Unknown,
         _ => BusKind.Other
