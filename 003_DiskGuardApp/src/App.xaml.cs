@@ -111,11 +111,11 @@ public partial class App : System.Windows.Application
         // Applied once without animation here, then reapplied from the Changed handler on every
         // later settings change.
         localization.SetLanguage(settings.Current.Language);
-        themeService.Apply(settings.Current.Theme, animate: false);
+        themeService.Apply(settings.Current.Theme);
         settings.Changed += (_, s) =>
         {
             Localization.LocalizationManager.Instance.SetLanguage(s.Language);
-            themeService.Apply(s.Theme, animate: false);
+            themeService.Apply(s.Theme);
         };
 
         var monitor = services.GetRequiredService<DriveMonitor>();

@@ -163,7 +163,7 @@ public sealed class DriveMonitor : IDisposable
             snapshots.Add(new DriveSnapshot(drive, analysis, health, findings, now));
 
             // Drives without readable health data get no samples, events or alerts.
-            if (health.Status == HealthStatus.NotAvailable)
+            if (health.Status == HealthStatus.Unknown)
             {
                 continue;
             }

@@ -346,7 +346,7 @@ public sealed partial class BenchmarkViewModel : ObservableObject
                 // Info, and every other reason becomes Caution with the engine's error text.
                 var (text, key) = outcome.Abort switch
                 {
-                    BenchmarkAbortReason.Temperature =>
+                    BenchmarkAbortReason.TemperatureCritical =>
                         (l.Format("Bench_AbortTemperature", _formatter.Temperature(outcome.MaxTemperatureCelsius)), "Critical"),
                     BenchmarkAbortReason.Cancelled => (l["Bench_AbortCancelled"], "Info"),
                     _ => (l.Format("Bench_AbortError", outcome.Error), "Caution")
@@ -384,7 +384,7 @@ public sealed partial class BenchmarkViewModel : ObservableObject
 
     /// <summary>Sequential read is the number most buyers compare between flash sticks.</summary>
     private static double SeqRead(BenchmarkRecord r) =>
-        r.Find(BenchmarkKind.Sequential, IoDirection.Read)?.Median.MegabytesPerSecond ?? 0;
+        r.Find(BenchmarkKind.Seq1MQ8T1, IoDirection.Read)?.Median.MegabytesPerSecond ?? 0;
 
     /// <summary>Raised after a run that set a new sequential-read record.</summary>
     public event EventHandler<double>? NewRecord;
@@ -460,8 +460,8 @@ public sealed partial class BenchmarkViewModel : ObservableObject
                 History.Add(new BenchmarkHistoryItem(r,
                     r.Timestamp.LocalDateTime.ToString("g", l.Culture),
                     r.Volume,
-                    r.Find(BenchmarkKind.Sequential, IoDirection.Read) is { } rd ? Speed(rd.Median.MegabytesPerSecond) : "—",
-                    r.Find(BenchmarkKind.Sequential, IoDirection.Write) is { } wr ? Speed(wr.Median.MegabytesPerSecond) : "—"));
+                    r.Find(BenchmarkKind.Seq1MQ8T1, IoDirection.Read) is { } rd ? Speed(rd.Median.MegabytesPerSecond) : "—",
+                    r.Find(BenchmarkKind.Seq1MQ8T1, IoDirection.Write) is { } wr ? Speed(wr.Median.MegabytesPerSecond) : "—"));
         }
         catch (Exception ex) when (ex is SqliteException or IOException)
         {
@@ -507,7 +507,7 @@ public sealed partial class BenchmarkViewModel : ObservableObject
         };
         var result = DiskGuard.Core.Benchmark.PlausibilityChecker.Check(drive.Drive, record, conditions);
         // Without a known expectation no verdict is shown, only a neutral note.
-        if (result.Basis == ExpectationBasis.Unknown)
+        if (result.Basis == ExpectationBasis.None)
         {
             PlausibilitySummary = l["Bench_PlausibilityUnknown"];
             PlausibilityKey = "Info";
@@ -519,9 +519,9 @@ public sealed partial class BenchmarkViewModel : ObservableObject
         // remaining basis use a fixed reference text.
         var basis = result.Basis switch
         {
-            ExpectationBasis.DevicePerformance or ExpectationBasis.EffectivePcie
+            ExpectationBasis.PcieLink or ExpectationBasis.SataLink
                 => l.Format("Bench_ReferenceLink", result.InterfaceLabel, Speed(result.InterfaceMaxMBps ?? 0)),
-            ExpectationBasis.Rotational => l["Bench_ReferenceHdd"],
+            ExpectationBasis.HardDisk => l["Bench_ReferenceHdd"],
             _ => l["Bench_ReferenceUsb"]
         };
         PlausibilitySummary = l.Format(result.IsBelowExpectation ? "Bench_PlausibilityBelow" : "Bench_PlausibilityOk",

@@ -13,5 +13,5 @@ public sealed record FindingItem(string StatusKey, string Glyph, string Text);
 /// </summary>
 public sealed record VolumeItem(string Drive, string Label, string FileSystem, string Size, string Free, double UsedPercent, string UsedText, string BitLocker);
 
-// Partition/alignment item for view
+// Partition/alignment item for view; AlignedKey holds "Good" or "Watch", chosen by alignment.
 public sealed record PartitionItem(string Number, string Start, string Size, string Aligned, string AlignedKey, string Name);

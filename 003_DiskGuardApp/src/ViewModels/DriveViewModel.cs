@@ -5,7 +5,7 @@
  * time; each run overwrites every text and list from the same snapshot. It fills the simple texts
  * first, because the chip, the accessible name and the info list reuse them, and then hands off to
  * the Build methods for the info columns, notices, factors, findings, lifetime and volumes. The
- * records at the end are the immutable rows those lists hold.
+ * rows those lists hold are the records in InfoItem.cs, NoticeItem.cs and DashboardModels.cs.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -66,9 +66,9 @@ public sealed partial class DriveViewModel : ObservableObject
     public string StatusKey => StatusVisuals.Key(Health.Status);
     public string StatusGlyph => StatusVisuals.Glyph(Health.Status);
     /// <summary>
-    /// Only Notice, Warning and Critical count; every other status gives false.
+    /// Only Watch, Caution and Critical count; every other status gives false.
     /// </summary>
-    public bool NeedsAttention => Health.Status is HealthStatus.Notice or HealthStatus.Warning or HealthStatus.Critical;
+    public bool NeedsAttention => Health.Status is HealthStatus.Watch or HealthStatus.Caution or HealthStatus.Critical;
 
     /// <summary>
     /// An NVMe bus counts as SSD even when the media kind says otherwise.
@@ -330,7 +330,7 @@ public sealed partial class DriveViewModel : ObservableObject
         // The main reading comes first, followed by one sensor-labelled reading per additional
         // sensor, joined with " · ".
         List<string> parts = [_formatter.Temperature(m.TemperatureCelsius)];
-        parts.AddRange(m.AdditionalTemperatures.Select(t => l.Format("Value_Sensor", t.Sensor, _formatter.Temperature(t.Celsius))));
+        parts.AddRange(m.AdditionalTemperatures.Select(t => l.Format("Value_Sensor", t.SensorId, _formatter.Temperature(t.Celsius))));
         return string.Join(" · ", parts);
     }
 
@@ -364,19 +364,3 @@ public sealed partial class DriveViewModel : ObservableObject
     private static string FindingText(LocalizationManager l, ConfigFinding f)
         => DiskGuard.Reporting.DriveTexts.Finding(l, f);
 }
-
-/// <summary>
-/// Hint defaults to null; in the shown code only the transfer mode row sets it.
-/// </summary>
-public sealed record InfoItem(string Label, string Value, string? Hint = null);
-public sealed record NoticeItem(string Kind, string Glyph, string Title, string Detail);
-public sealed record FactorItem(string Status, string Glyph, string Penalty, string Detail);
-public sealed record FindingItem(string Status, string Glyph, string Text);
-public sealed record VolumeItem(string Letter, string Label, string FileSystem, string Capacity,
-    string Free, double UsedValue, string UsedText, string BitLocker);
-
-/// <summary>
-/// AlignedStatus holds "Good" or "Watch", chosen by alignment in BuildVolumes.
-/// </summary>
-public sealed record PartitionItem(string Number, string Offset, string Length, string Aligned,
-    string AlignedStatus, string Type);

@@ -123,7 +123,7 @@ public sealed partial class SmartRowViewModel : ObservableObject
     /// This compares the enum's numeric values, so it depends on the order in which Severity's
     /// members are declared.
     /// </summary>
-    public bool IsConspicuous => Row.Severity > Severity.Good;
+    public bool IsConspicuous => Row.Severity > Severity.Ok;
 
     /// <summary>The verdict's key, for colouring the row in the id column.</summary>
     public string StatusKey => StatusVisuals.Key(Row.Severity);

@@ -29,7 +29,7 @@ public static class StatusVisuals
     /// </summary>
     public static string Key(Severity s) => s switch
     {
-        Severity.Good     => "Good",
+        Severity.Ok       => "Good",
         Severity.Info     => "Info",
         Severity.Watch    => "Watch",
         Severity.Caution  => "Caution",
@@ -39,7 +39,7 @@ public static class StatusVisuals
 
     public static string Glyph(Severity s) => s switch
     {
-        Severity.Good     => GlyphGood,
+        Severity.Ok       => GlyphGood,
         Severity.Info     => GlyphInfo,
         Severity.Watch    => GlyphWatch,
         Severity.Caution  => GlyphCaution,

@@ -220,6 +220,9 @@ public sealed partial class ToolsViewModel : ObservableObject
         // selection change.
         CreateCertificateCommand.NotifyCanExecuteChanged();
         StartScanCommand.NotifyCanExecuteChanged();
+        StartShortTestCommand.NotifyCanExecuteChanged();
+        StartExtendedTestCommand.NotifyCanExecuteChanged();
+        AbortTestCommand.NotifyCanExecuteChanged();
     }
 
     private ReportDocument BuildReport()
@@ -395,15 +398,15 @@ public sealed partial class ToolsViewModel : ObservableObject
         SelfTestLog.Clear();
         foreach (var entry in state.Log)
         {
-            // Tone per entry: Completed gives Good; Aborted, AbortedByHost or InProgress give
+            // Tone per entry: Passed gives Good; Aborted (by the host) or InProgress give
             // Info; any other result gives Critical. The LBA line appears only when the entry has
             // a failing LBA.
             SelfTestLog.Add(new SelfTestLogItem(
                 loc.Format("SelfTest_AtHours", entry.PowerOnHours.ToString("N0", loc.Culture)),
                 loc[$"SelfTestKind_{entry.Kind}"],
                 loc[$"SelfTestResult_{entry.Result}"],
-                entry.Result == SelfTestResult.Completed ? "Good"
-                : entry.Result is SelfTestResult.Aborted or SelfTestResult.AbortedByHost or SelfTestResult.InProgress ? "Info"
+                entry.Result == SelfTestResult.Passed ? "Good"
+                : entry.Result is SelfTestResult.Aborted or SelfTestResult.InProgress ? "Info"
                 : "Critical",
                 entry.FailingLba is { } lba ? loc.Format("SelfTest_Lba", lba.ToString("N0", loc.Culture)) : null));
         }
