@@ -6,7 +6,7 @@
  * print their dash.
  */
 using DiskGuard.Core.Models;
-using DiskGuard.Core.Smart.Decoding;
+using DiskGuard.Core.Decoding;
 
 namespace DiskGuard.Reporting;
 
@@ -72,16 +72,17 @@ public sealed partial class Formatter
             : $"{bytes / UnitConvention.Gb:N0} GB";
 
     /// <summary>Datenmenge im gewählten Einheitensystem: 6.778,49 GB.</summary>
-    public string? DataAmount(ulong? bytes)
+    public string? DataAmount(UInt128? bytes)
         => bytes is not { } b ? null
             : $"{Units.LargeValue((double)b / UnitConvention.Gb).Number} {Text[$"Unit_{Units.LargeValue((double)b / UnitConvention.Gb).Unit}"]}";
 
     /// <summary>Mittelwert GB → TB mit zwei Kommastellen.</summary>
     public string ProductionMeanTb(double gb) => $"{gb / 1000d:N2} TB";
 
-    /// <summary>Temperatur in ganzen Grad.</summary>
+    /// <summary>Temperatur in ganzen Grad, in der gewählten Einheit.</summary>
     public string Temperature(int? celsius)
-        => celsius is not { } c ? Text["Format_Unknown"] : $"{c} °C";
+        => celsius is not { } c ? Text["Format_Unknown"]
+            : Units.Fahrenheit ? $"{Math.Round(c * 9 / 5d + 32)} °F" : $"{c} °C";
 
     /// <summary>Dekodierter Rohwert als kompakter Anzeigetext.</summary>
     public string? Decoded(DecodedValue? d)
@@ -89,70 +90,34 @@ public sealed partial class Formatter
         // Without a decoded value there is nothing to show.
         if (d is not { } x)
             return null;
-        // Each listed kind has its own layout, and the Plain kinds show the decoder's text, or
-        // null when it is empty. Kinds not listed fall to the last two arms: with Technical set
-        // they show the technical text (null if empty), otherwise the plain text. Interpolated
-        // numbers follow the current culture, e.g. Voltage 12050 → "12.050 V" under invariant
-        // formatting.
+        // Each kind has its own layout; temperatures follow the chosen unit and byte counts take
+        // the largest decimal tier. Flags and vendor-specific values have no readable layout: with
+        // Technical set they show the raw number in hex, otherwise nothing, since the raw column
+        // already holds it. Interpolated numbers follow the current culture.
         return x.Kind switch
         {
-            DecodedValueKind.Temperature => Temperature((int?)x.Number),
-            DecodedValueKind.Percent => x.Number is { } pc ? $"{pc} %" : null,
-            DecodedValueKind.Hours => $"{x.Number:N0} {Text["Unit_Hours"]}",
-            DecodedValueKind.Count or DecodedValueKind.Raw => x.Number is { } rw ? $"{rw:N0}" : null,
-            DecodedValueKind.Cycles => x.Number is { } cy ? $"{cy:N0} {Text["Unit_Cycles"]}" : null,
-
-            DecodedValueKind.Voltage => x.Number is { } v ? $"{v / 1000d:N3} V" : null,
-            DecodedValueKind.Power => x.Number is { } p ? $"{p} W" : null,
-            DecodedValueKind.PowerCycles => Pair(x.Number, x.Note, "{0:N0} ↂ, {1}"),
-            DecodedValueKind.Duration => x.Number is { } dur ? $"{dur.Hours:N0} h {dur.Minutes:00} min" : null,
-            DecodedValueKind.ShortDrive => x.Text,
-            DecodedValueKind.ErrorCounter => Pair(x.Number, x.Note, "{0:N0} × {1}"),
-            DecodedValueKind.Bytes => x.Number is { } bt ? BytesText(bt) : null,
-            DecodedValueKind.GigaBytes => x.Number is { } g ? $"{g:N0} GB" : null,
-            DecodedValueKind.Encoded => x.Text,
-            DecodedValueKind.RelativeTime => x.Text,
-            DecodedValueKind.PerHourCount => x.Number is { } ph ? $"{ph:N0} / h" : null,
-            DecodedValueKind.Text => x.Text,
-            DecodedValueKind.Id => x.Text is { Length: > 0 } idx ? $"{Text["Format_Id"]} 0x{idx}" : null,
-
-            DecodedValueKind.PowerWatts => Plain(x),
-            DecodedValueKind.KiloRpm => Plain(x),
-            DecodedValueKind.BytePercent => Plain(x),
-            DecodedValueKind.MillisecondThousands => Plain(x),
-            DecodedValueKind.BytesPerSector => Plain(x),
-            DecodedValueKind.Milliseconds => Plain(x),
-            DecodedValueKind.Microseconds => Plain(x),
-            DecodedValueKind.Milliamperes => Plain(x),
-            DecodedValueKind.SignedCentidegrees => Plain(x),
-            DecodedValueKind.MilliampereSeconds => Plain(x),
-
-            _ when Technical => string.IsNullOrEmpty(x.Technical) ? null : x.Technical,
-            _ => x.Text,
+            DecodedKind.Temperature => Temperature(x.TemperatureCelsius),
+            DecodedKind.Percent => $"{x.Number} %",
+            DecodedKind.Hours => $"{x.Number:N0} {Text["Unit_Hours"]}",
+            DecodedKind.Minutes => $"{x.Number:N0} {Text["Unit_Minutes"]}",
+            DecodedKind.Count => $"{x.Number:N0}",
+            DecodedKind.Bytes => BytesText((double)x.Bytes),
+            DecodedKind.Composite => $"{x.ErrorCount:N0} / {x.OperationCount:N0}",
+            DecodedKind.Packed16 => x.Fields is { } f ? string.Join(" / ", f) : null,
+            _ when Technical => $"0x{x.Number:X}",
+            _ => null,
         };
-
-        // With a note, both placeholders are filled. Without one, only the text before the first
-        // comma is used, so "{0:N0} ↂ, {1}" with 5 and no note gives "5 ↂ". A null provider
-        // formats with the current culture.
-        static string? Pair(ulong? number, string? note, string format)
-            => number is not { } n ? null
-                : string.IsNullOrEmpty(note) ? string.Format(null, format.Split(',')[0], n) : string.Format(null, format, n, note);
     }
-
-    /// <summary>
-    /// Empty text counts as missing.
-    /// </summary>
-    private string? Plain(DecodedValue x) => string.IsNullOrEmpty(x.Text) ? null : x.Text;
 
     /// <summary>
     /// Chooses the largest decimal tier the value reaches and shows two decimals; anything below a
     /// gigabyte is shown in MB.
     /// </summary>
-    private string BytesText(ulong b)
+    private string BytesText(double b)
         => b >= UnitConvention.Tb ? $"{b / UnitConvention.Tb:N2} TB"
             : b >= UnitConvention.Gb ? $"{b / UnitConvention.Gb:N2} GB"
             : $"{b / UnitConvention.Mb:N2} MB";
 
     /// <summary>Hex-Rohwert für die technische Sicht.</summary>
-    public static string Hex(ulong raw, int width) => width <= 4 ? $"0x{raw:X}" : $"0x{raw:X12}";
+    public static string Hex(UInt128 raw, int width) => width <= 4 ? $"0x{raw:X}" : $"0x{raw:X12}";
 }

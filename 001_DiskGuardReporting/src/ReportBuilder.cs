@@ -74,8 +74,7 @@ public static class ReportBuilder
             DataSource = smart is null ? t["Smart_NoSource"]
                 : $"{t[$"Source_{smart.Source}"]} · {smart.SourceDetail}",
             Letters = d.DriveLetters.ToList(),
-            Notices = d.Notices.Where(n => n.Kind != DriveNoticeKind.None)
-                .Select(n => t[$"Notice_{n.Kind}"]).ToList(),
+            Notices = d.Notices.Select(n => t[$"Notice_{n.Kind}"]).ToList(),
             Factors = health.Factors.Select(f => new ReportFactor(
                 f.Kind.ToString(), f.Severity.ToString(), f.Penalty,
                 DriveTexts.Factor(fmt, db, f))).ToList(),

@@ -18,7 +18,7 @@ namespace DiskGuard.Reporting;
 /// </summary>
 public sealed record DriveReportInput(
     PhysicalDrive Drive,
-    AnalysisResult Analysis,
+    SmartAnalysis Analysis,
     HealthResult Health,
     IReadOnlyList<ConfigFinding> Findings);
 

@@ -91,7 +91,7 @@ public static class Program
 
             var fmt = new Formatter(text, new Units(
                 settings.TemperatureUnit == Data.TemperatureUnit.Fahrenheit,
-                settings.CapacityUnit == Data.CapacityUnit.Tebibytes,
+                settings.CapacityUnit == Data.CapacityUnit.Binary,
                 settings.MaskSerialNumbers || opts.MaskSerials));
 
             return opts.Command switch
