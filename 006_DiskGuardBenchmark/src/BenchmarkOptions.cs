@@ -110,6 +110,13 @@ public sealed record BenchmarkOutcome(
 /// <summary>The volume does not have enough free space for the benchmark file.</summary>
 public sealed class InsufficientSpaceException : IOException
 {
+    public InsufficientSpaceException(long required, long available)
+        : base($"Not enough free space: {required} bytes required, {available} available.")
+    {
+        Required = required;
+        Available = available;
+    }
+
     public long Required { get; }
     public long Available { get; }
 }
