@@ -19,6 +19,7 @@ using DiskGuard.Hardware.Smart;
 using DiskGuard.App.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using System.Windows.Threading;
 

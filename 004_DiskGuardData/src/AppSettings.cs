@@ -65,4 +65,7 @@ public sealed record AppSettings
 
     /// <summary>The RGB border's mode, one of EffectsService.RgbModes.</summary>
     public string RgbLightMode { get; init; } = "Rainbow";
+
+    /// <summary>Effects the user switched on or off, by id; an effect not listed keeps its default.</summary>
+    public IReadOnlyDictionary<string, bool> Effects { get; init; } = new Dictionary<string, bool>();
 }

@@ -340,11 +340,11 @@ public sealed partial class DriveViewModel : ObservableObject
     private List<NoticeItem> BuildNotices(LocalizationManager l)
     {
         var result = new List<NoticeItem>();
-        // Notices of kind None are skipped. Unknown and OwnershipRead share the "Unknown" style
-        // and glyph, and every other kind is shown as "Info".
-        foreach (var notice in Drive.Notices.Where(n => n.Kind != DriveNoticeKind.None))
+        // SmartUnsupported and NotElevated share the "Unknown" style and glyph, and every other
+        // kind is shown as "Info".
+        foreach (var notice in Drive.Notices)
         {
-            var (kind, glyph) = notice.Kind is DriveNoticeKind.Unknown or DriveNoticeKind.OwnershipRead
+            var (kind, glyph) = notice.Kind is DriveNoticeKind.SmartUnsupported or DriveNoticeKind.NotElevated
                 ? ("Unknown", "\uE9CE")
                 : ("Info", "\uE946");
             result.Add(new NoticeItem(kind, glyph, l[$"Notice_{notice.Kind}"], notice.Detail));

@@ -114,7 +114,7 @@ public sealed partial class SmartRowViewModel : ObservableObject
     public int ThresholdSort => Row.Threshold ?? -1;
 
     /// <summary>Numeric value for sorting by Raw.</summary>
-    public double RawSort  => Row.Raw;
+    public double RawSort  => (double)Row.Raw;
 
     /// <summary>Severity as a number, for sorting.</summary>
     public int SeveritySort => (int)Row.Severity;
