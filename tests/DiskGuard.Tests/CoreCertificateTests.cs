@@ -56,7 +56,7 @@ public class CoreCertificateTests
     public void VerificationUrl_UsesASupportedLanguage(string culture, string slug)
     {
         Assert.Equal(slug, CertificateToken.LanguageSlug(culture));
-        Assert.Equal($"https://diskguard.example/{slug}/verify#abc.def", CertificateToken.VerificationUrl("abc.def", CertificateToken.LanguageSlug(culture)));
+        Assert.Equal($"https://diskguard.example/verify/{slug}#abc.def", CertificateToken.VerificationUrl("abc.def", CertificateToken.LanguageSlug(culture)));
     }
 
     [Fact]

@@ -17,8 +17,8 @@ namespace DiskGuard.Core.Certificates;
 /// <summary>Signed verification tokens and links for drive certificates.</summary>
 public static class CertificateToken
 {
-    /// <summary>The verification site; the language slug and the token are appended.</summary>
-    public const string VerificationBase = "https://diskguard.example/";
+    /// <summary>The verification page printed under the QR code; the language slug and the token are appended.</summary>
+    public const string VerificationBase = "https://diskguard.example/verify/";
 
     /// <summary>The languages the verification site is written in; the first is the fallback.</summary>
     private static readonly string[] Languages = ["en", "de"];
@@ -41,11 +41,11 @@ public static class CertificateToken
     }
 
     /// <summary>
-    /// The link a reader opens or scans, e.g. <c>https://diskguard.example/de/verify#…</c>. The
+    /// The link a reader opens or scans, e.g. <c>https://diskguard.example/verify/de#…</c>. The
     /// token travels in the fragment, so it never reaches a server log.
     /// </summary>
     public static string VerificationUrl(string token, string languageSlug) =>
-        $"{VerificationBase}{languageSlug}/verify#{token}";
+        $"{VerificationBase}{languageSlug}#{token}";
 
     /// <summary>
     /// The site language for a culture name: its two-letter language when the site has it
