@@ -27,11 +27,14 @@ public static class DriveTexts
         return names.Count == 0 ? "—" : string.Join(", ", names);
     }
 
-    /// <summary>Rotation rate: a dash when unknown, the SSD text for 0, otherwise the RPM.</summary>
+    /// <summary>
+    /// Rotation rate: a dash when unknown, the SSD text for 1 (the ATA "non-rotating" value, which
+    /// NVMe identities carry too) or 0, otherwise the RPM.
+    /// </summary>
     public static string Rotation(ITextSource t, int? rpm) => rpm switch
     {
         null => "—",
-        0 => t["Rotation_Ssd"],
+        0 or 1 => t["Rotation_Ssd"],
         { } r => t.Format("Rotation_Rpm", r),
     };
 
