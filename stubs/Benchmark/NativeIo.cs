@@ -7,10 +7,12 @@
  * byte count and OVERLAPPED address, in the order it finished, as Windows queues it. CancelIoEx
  * completes the requests not yet started with ERROR_OPERATION_ABORTED, free space comes from the
  * real file system, and the last error is kept per thread. A port is a number, not a descriptor.
- * FILE_FLAG_NO_BUFFERING has no effect here, so reads and writes go through the page cache.
+ * FILE_FLAG_NO_BUFFERING becomes O_DIRECT on Linux; a file system that refuses it, and any other
+ * system, leaves reads and writes to the page cache.
  */
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
 namespace DiskGuard.Benchmark;
@@ -54,7 +56,16 @@ internal static unsafe class NativeIo
             var fileAccess = ((access & GenericRead) != 0 ? FileAccess.Read : 0) | ((access & GenericWrite) != 0 ? FileAccess.Write : 0);
             // The dispositions have FileMode's numbers, the share bits FileShare's and the high
             // FILE_FLAG_ bits FileOptions'.
-            return File.OpenHandle(path, (FileMode)disposition, fileAccess, (FileShare)share, (FileOptions)(int)(flags & 0xFC000000));
+            var handle = File.OpenHandle(path, (FileMode)disposition, fileAccess, (FileShare)share, (FileOptions)(int)(flags & 0xFC000000));
+            if ((flags & FileFlagNoBuffering) != 0 && OperatingSystem.IsLinux())
+            {
+                // F_GETFL 3, F_SETFL 4; O_DIRECT has another number on ARM.
+                int fd = (int)handle.DangerousGetHandle();
+                int direct = RuntimeInformation.ProcessArchitecture is Architecture.Arm64 or Architecture.Arm ? 0x10000 : 0x4000;
+                fcntl(fd, 4, fcntl(fd, 3, 0) | direct);
+            }
+
+            return handle;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -62,6 +73,9 @@ internal static unsafe class NativeIo
             return new SafeFileHandle(-1, true);
         }
     }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int fcntl(int fd, int command, int argument);
 
     /// <summary>With no existing port, creates one and binds the file to it under the key.</summary>
     public static IntPtr CreateIoCompletionPort(SafeFileHandle file, IntPtr existingPort, nuint key, uint threads)
