@@ -17,22 +17,32 @@ namespace DiskGuard.App.Views;
 
 public partial class BenchmarkView : UserControl
 {
+    /// <summary>
+    /// The view model whose ShareRequested this view answers while it is on screen.
+    /// </summary>
+    private BenchmarkViewModel? _vm;
+
     public BenchmarkView()
     {
         InitializeComponent();
-        // The handler follows the data context, so a replaced view model never keeps this view
-        // alive or shares twice.
-        DataContextChanged += (_, e) =>
+        // Only a loaded view answers, since the card is drawn only then; the tabs create and drop
+        // this view as they switch, and a dropped one lets go of the view model.
+        Loaded += (_, _) =>
         {
-            if (e.OldValue is BenchmarkViewModel old)
+            _vm = DataContext as BenchmarkViewModel;
+            if (_vm is not null)
             {
-                old.ShareRequested -= OnShareRequested;
+                _vm.ShareRequested += OnShareRequested;
+            }
+        };
+        Unloaded += (_, _) =>
+        {
+            if (_vm is not null)
+            {
+                _vm.ShareRequested -= OnShareRequested;
             }
 
-            if (e.NewValue is BenchmarkViewModel vm)
-            {
-                vm.ShareRequested += OnShareRequested;
-            }
+            _vm = null;
         };
     }
 
