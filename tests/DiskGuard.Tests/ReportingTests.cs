@@ -19,8 +19,16 @@ using Xunit;
 
 namespace DiskGuard.Tests;
 
-public class ReportingTests
+public sealed class ReportingTests : IDisposable
 {
+    private readonly CultureInfo _culture = CultureInfo.CurrentCulture, _uiCulture = CultureInfo.CurrentUICulture;
+
+    public void Dispose()
+    {
+        CultureInfo.CurrentCulture = _culture;
+        CultureInfo.CurrentUICulture = _uiCulture;
+    }
+
     internal static readonly ResourceManager Catalog = new("DiskGuard.Tests.Resources.Strings", typeof(ReportingTests).Assembly);
 
     private static readonly DateTimeOffset Generated = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
@@ -230,7 +238,7 @@ public class ReportingTests
             .. Keys<HealthStatus>("Status_"), .. Keys<Severity>("Severity_"), .. Keys<BusKind>("Bus_"),
             .. Keys<FeatureKind>("Feature_"), .. Keys<FactorKind>("Factor_"), .. Keys<FindingKind>("Finding_"),
             .. Keys<DriveNoticeKind>("Notice_"), .. Keys<DataSourceKind>("Source_"), .. Keys<BitLockerState>("BitLocker_"),
-            .. Keys<Confidence>("Confidence_"), .. Keys<AssessmentReason>("Reason_").Skip(1), .. Keys<DecodeNote>("Note_").Skip(1),
+            .. Keys<Confidence>("Confidence_"), .. Keys<AssessmentReason>("Reason_"), .. Keys<DecodeNote>("Note_"),
             .. Keys<SelfTestKind>("SelfTestKind_"), .. Keys<SelfTestResult>("SelfTestResult_"), .. Keys<PartitionStyle>("PartitionStyle_"),
             .. Keys<Core.Benchmark.PlausibilityCause>("Cause_"), .. Languages.Supported.Select(l => "Lang_" + l),
         ];
@@ -238,7 +246,9 @@ public class ReportingTests
             Assert.All(keys, k => Assert.NotEqual(k, Text(language)[k]));
         Assert.Equal("No_Such_Key", Text("de")["No_Such_Key"]);
 
-        static IEnumerable<string> Keys<T>(string prefix) where T : struct, Enum => Enum.GetNames<T>().Select(n => prefix + n);
+        // A None member is never looked up: the code skips it before building the key.
+        static IEnumerable<string> Keys<T>(string prefix) where T : struct, Enum
+            => Enum.GetNames<T>().Where(n => n != "None").Select(n => prefix + n);
     }
 
     [Fact]
