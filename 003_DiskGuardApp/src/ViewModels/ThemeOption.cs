@@ -1,7 +1,7 @@
 /*
- * One entry of the theme gallery: the theme's name and label, and a few of its own brushes taken
- * from its dictionary, so the settings page can show a swatch of a theme before it is applied.
- * Checking it stores the name; the App applies it from the settings' Changed event.
+ * One entry of the theme gallery: the theme's name and label, and its background and accent
+ * brushes taken from its dictionary, so the settings page can show a swatch of a theme before it
+ * is applied. Checking it stores the name; the App applies it from the settings' Changed event.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -19,9 +19,7 @@ public sealed class ThemeOption(string name, SettingsStore settings, ResourceDic
     public LocText Label { get; } = new("Theme_" + name);
 
     public Brush? Background { get; } = theme["Brush.Background"] as Brush;
-    public Brush? Surface { get; } = theme["Brush.Surface"] as Brush;
     public Brush? Accent { get; } = theme["Brush.Accent"] as Brush;
-    public Brush? Text { get; } = theme["Brush.Text"] as Brush;
 
     public bool IsSelected
     {
