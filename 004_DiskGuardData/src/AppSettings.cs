@@ -66,6 +66,6 @@ public sealed record AppSettings
     /// <summary>The RGB border's mode, one of EffectsService.RgbModes.</summary>
     public string RgbLightMode { get; init; } = "Rainbow";
 
-    /// <summary>Effects the user switched on or off, by id; an effect not listed keeps its default.</summary>
-    public IReadOnlyDictionary<string, bool> Effects { get; init; } = new Dictionary<string, bool>();
+    /// <summary>Ids of the effects the user switched away from their default, comma-separated.</summary>
+    public string EffectsToggled { get; init; } = "";
 }

@@ -1,7 +1,7 @@
 /*
  * Decides which visual effects are live. A theme offers effects through its "Theme.Effects"
- * resource (ids from the catalog, comma-separated); the settings switch each offered one on or off,
- * falling back to the catalog default. Effects run only while Windows allows animations and the
+ * resource (ids from the catalog, comma-separated); each offered one shows its catalog default
+ * unless the settings list it as switched the other way. Effects run only while Windows allows animations and the
  * attached window is shown and not minimized. Any change of theme, settings, the animation switch
  * or the window's visibility raises Changed, which the effect elements and the settings page
  * follow. The RGB border is painted here, onto the attached window, in the chosen RGB mode.
@@ -60,12 +60,15 @@ public sealed partial class EffectsService
     }
 
     /// <summary>True when the theme offers the effect and it is switched on.</summary>
-    public bool this[string id] => Available.Contains(id)
-        && (_settings.Current.Effects.TryGetValue(id, out var on) ? on : All[id].DefaultOn);
+    public bool this[string id] => Available.Contains(id) && All[id].DefaultOn != Toggled(_settings.Current).Contains(id);
 
-    /// <summary>Switches one effect on or off; stored in the settings.</summary>
-    public void Set(string id, bool on) =>
-        _settings.Update(s => s with { Effects = new Dictionary<string, bool>(s.Effects) { [id] = on } });
+    /// <summary>Switches one effect on or off; stored in the settings as a change from its default.</summary>
+    public void Set(string id, bool on) => _settings.Update(s => s with
+    {
+        EffectsToggled = string.Join(",", Toggled(s).Where(t => t != id).Concat(on != All[id].DefaultOn ? [id] : [])),
+    });
+
+    private static string[] Toggled(AppSettings s) => s.EffectsToggled.Split(',', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>True while effects may animate: animations allowed and the window on screen.</summary>
     public bool IsRunning => AnimationsAllowed
