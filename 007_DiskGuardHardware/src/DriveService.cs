@@ -77,7 +77,7 @@ public sealed class DriveService(IEnumerable<ISmartProvider> providers, ILogger<
 
         StorageDeviceInfo info = StorageDescriptors.Read(handle);
         var layout = DriveLayoutReader.Read(handle);
-        var context = new DriveContext(disk.DiskNumber, path, handle, info, admin, disk.InstanceId,
+        var context = new DriveContext(disk.DiskNumber, handle, info,
             info.Bus == BusKind.Usb ? UsbVendorId(disk.DevInst) : null);
 
         SmartReport? smart = null;

@@ -11,8 +11,7 @@ public sealed record AtaCommand(
     byte SectorCount = 0,
     byte LbaLow = 0,
     byte LbaMid = 0,
-    byte LbaHigh = 0,
-    bool DataIn = true)
+    byte LbaHigh = 0)
 {
     public const byte SmartOpcode = 0xB0;
     public const byte IdentifyOpcode = 0xEC;
@@ -36,5 +35,5 @@ public sealed record AtaCommand(
     public static AtaCommand SmartExecuteOffline(byte subcommand) => Smart(0xD4, lbaLow: subcommand, dataIn: false);
 
     private static AtaCommand Smart(byte feature, byte lbaLow = 0, bool dataIn = true) =>
-        new(SmartOpcode, feature, (byte)(dataIn ? 1 : 0), lbaLow, 0x4F, 0xC2, dataIn);
+        new(SmartOpcode, feature, (byte)(dataIn ? 1 : 0), lbaLow, 0x4F, 0xC2);
 }

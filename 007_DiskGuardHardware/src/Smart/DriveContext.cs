@@ -1,7 +1,6 @@
 /*
- * What a SMART provider gets to know about one drive: its number and device path, the open handle,
- * the storage descriptors, whether the handle has administrator access, and the device-tree facts
- * (instance ID, vendor ID of the USB device above it) that pick a bridge's vendor commands.
+ * What a SMART provider gets to know about one drive: its number, the open handle, the storage
+ * descriptors, and the vendor ID of the USB device above it, which picks a bridge's vendor commands.
  */
 using DiskGuard.Core.Models;
 using DiskGuard.Hardware.Detection;
@@ -15,11 +14,8 @@ namespace DiskGuard.Hardware.Smart;
 /// </summary>
 public sealed record DriveContext(
     int DiskNumber,
-    string DevicePath,
     SafeFileHandle Handle,
     StorageDeviceInfo Storage,
-    bool IsAdmin,
-    string? InstanceId,
     ushort? UsbVendorId)
 {
     public BusKind Bus => Storage.Bus;

@@ -9,8 +9,6 @@ namespace DiskGuard.Hardware.Smart;
 /// <summary>Either a report or an error text, never both.</summary>
 public sealed record SmartReadResult(SmartReport? Report, string? Error)
 {
-    public bool Success => Report is not null;
-
     public static SmartReadResult Ok(SmartReport report) => new(report, null);
 
     public static SmartReadResult Fail(string error) => new(null, error);
