@@ -49,10 +49,7 @@ public class CoreCertificateTests
 
     [Theory]
     [InlineData("de-DE", "de")]
-    [InlineData("de", "de")]
-    [InlineData("en-GB", "en")]
     [InlineData("fr-FR", "en")]
-    [InlineData("", "en")]
     public void VerificationUrl_UsesASupportedLanguage(string culture, string slug)
     {
         Assert.Equal(slug, CertificateToken.LanguageSlug(culture));

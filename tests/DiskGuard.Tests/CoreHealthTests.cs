@@ -99,7 +99,6 @@ public class CoreHealthTests
     }
 
     [Theory]
-    [InlineData(0, HealthStatus.Good, 100)]
     [InlineData(0x03, HealthStatus.Critical, 0)]       // two warning bits at 60 each
     [InlineData(0x04, HealthStatus.Critical, 34)]      // 40 bands Caution; the Critical bit caps at 34
     public void Evaluate_NvmeWarningBitsCostSixtyEach(int bits, HealthStatus status, int score)

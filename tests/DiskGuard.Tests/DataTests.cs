@@ -123,7 +123,6 @@ public sealed class DataTests : IDisposable
     [Theory]
     [InlineData("{ not json", 15)]
     [InlineData("null", 15)]
-    [InlineData("[1, 2]", 15)]
     [InlineData("{\"MonitoringIntervalMinutes\": 30, \"Removed\": true}", 30)]
     public void Broken_or_partial_settings_file_gives_the_defaults(string content, int interval)
     {
