@@ -26,6 +26,4 @@ public sealed class LocText : ObservableObject
     public string Text => _args.Length == 0
         ? LocalizationManager.Instance[_key]
         : LocalizationManager.Instance.Format(_key, _args);
-
-    public override string ToString() => Text;
 }

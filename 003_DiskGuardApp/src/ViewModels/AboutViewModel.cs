@@ -8,8 +8,6 @@ namespace DiskGuard.App.ViewModels;
 /// <summary>Product and version for the about page.</summary>
 public sealed class AboutViewModel
 {
-    public string Version => AppInfo.Version;
-
     /// <summary>The version line, e.g. "Version 1.0.0".</summary>
     public LocText VersionText { get; } = new("About_Version", AppInfo.Version);
 }

@@ -120,8 +120,8 @@ public sealed partial class DriveViewModel : ObservableObject
         var m = Analysis.Metrics;
         var settings = _settings.Current;
 
-        // The resource key comes from the enum name, so a Warning status reads the key
-        // Status_Warning.
+        // The resource key comes from the enum name, so a Caution status reads the key
+        // Status_Caution.
         StatusText = l[$"Status_{Health.Status}"];
         ScoreText = Health.Score is { } s ? l.Format("Health_ScoreValue", s) : "—";
         TemperatureText = _formatter.Temperature(m.TemperatureCelsius);
