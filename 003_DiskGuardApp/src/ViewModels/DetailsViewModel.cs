@@ -55,7 +55,7 @@ public sealed partial class DetailsViewModel : ObservableObject
         };
     }
 
-    [ObservableProperty] public partial DriveViewModel? Drive { get; set; }
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ExplainCommand))] public partial DriveViewModel? Drive { get; set; }
     [ObservableProperty] public partial ICollectionView? RowsView { get; private set; }
 
     public bool HasDrive => Drive is not null;
@@ -123,7 +123,7 @@ public sealed partial class DetailsViewModel : ObservableObject
     public partial bool AiBusy { get; private set; }
 
     /// <summary>
-    /// Re-queried whenever AiBusy changes, through NotifyCanExecuteChangedFor.
+    /// Re-queried whenever AiBusy or Drive changes, through NotifyCanExecuteChangedFor.
     /// </summary>
     private bool CanExplain() => !AiBusy && Drive is not null;
 
