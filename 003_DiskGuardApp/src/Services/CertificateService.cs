@@ -489,8 +489,8 @@ public sealed class CertificateService(HistoryStore history)
                 if (w.EnsureSpace(16))
                     w.TableRow(header, cols, header: true);
                 var cells = hasNormalized
-                    ? new[] { row.Id, row.Name, row.Current, row.Worst, row.Threshold, row.DecodedText, row.StatusText }
-                    : new[] { row.Id, row.Name, row.DecodedText, row.StatusText };
+                    ? new[] { row.Id, row.Name, row.Current, row.Worst, row.Threshold, row.DecodedText ?? "", row.StatusText }
+                    : new[] { row.Id, row.Name, row.DecodedText ?? "", row.StatusText };
                 w.TableRow(cells, cols, statusKey: row.StatusKey);
             }
         }
