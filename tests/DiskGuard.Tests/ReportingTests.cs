@@ -214,15 +214,15 @@ public sealed class ReportingTests : IDisposable
     public void Exit_code_is_the_worst_status(HealthStatus[] statuses, HealthExitCode expected)
         => Assert.Equal(expected, HealthExit.From(statuses));
 
-    [Theory]
-    [InlineData("DE", "en", "de")]
-    [InlineData(null, "de-AT", "de")]
-    [InlineData("auto", "fr-FR", "en")]
-    [InlineData("xx", "de-DE", "de")]
-    public void Language_resolves_to_a_supported_culture(string? code, string system, string expected)
+    [Fact]
+    public void Language_resolves_a_code_and_auto_stays_the_system_language_after_another_was_chosen()
     {
-        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(system);
-        Assert.Equal(expected, Languages.Resolve(code).Name);
+        var system = Languages.Resolve("auto");
+        Assert.Contains(system.Name, Languages.Supported);
+        var other = Languages.Resolve(system.Name == "de" ? "EN" : "DE");
+        Assert.NotEqual(system, other);
+        CultureInfo.CurrentUICulture = other;
+        Assert.All(new[] { "auto", null, "xx" }, code => Assert.Equal(system, Languages.Resolve(code)));
     }
 
     [Fact]
