@@ -3,8 +3,8 @@
  * 006_DiskGuardBenchmark/src/NativeIo.cs, the kernel32 declarations, with the same members. It does
  * real file I/O on the folder it is given. CreateFile opens a real file descriptor; ReadFile and
  * WriteFile take the offset from the OVERLAPPED the engine builds, answer ERROR_IO_PENDING and run
- * on the thread pool; each finished request is queued on the file's completion port with its key,
- * byte count and OVERLAPPED address, in the order it finished, as Windows queues it. CancelIoEx
+ * on the thread pool; each finished request is queued on the file's completion port with its byte
+ * count and OVERLAPPED address, in the order it finished, as Windows queues it. CancelIoEx
  * completes the requests not yet started with ERROR_OPERATION_ABORTED, free space comes from the
  * real file system, and the last error is kept per thread. A port is a number, not a descriptor.
  * FILE_FLAG_NO_BUFFERING becomes O_DIRECT on Linux; a file system that refuses it, and any other
@@ -27,18 +27,15 @@ internal static unsafe class NativeIo
     public const uint FileFlagOverlapped = 0x40000000;
 
     private const int ErrorInvalidHandle = 6;
-    private const int ErrorNotFound = 1168;
 
     /// <summary>One completion, as GetQueuedCompletionStatus hands it back.</summary>
-    private sealed record Packet(nuint Key, uint Bytes, IntPtr Overlapped, int Error);
+    private sealed record Packet(uint Bytes, IntPtr Overlapped, int Error);
 
-    /// <summary>A file bound to a port's queue under a key.</summary>
-    private sealed record Binding(BlockingCollection<Packet> Port, nuint Key);
-
-    private sealed record Request(SafeFileHandle File, Binding Binding, IntPtr Buffer, int Count, long Offset, IntPtr Overlapped, bool Write);
+    private sealed record Request(SafeFileHandle File, BlockingCollection<Packet> Port, IntPtr Buffer, int Count, long Offset, IntPtr Overlapped, bool Write);
 
     private static readonly ConcurrentDictionary<IntPtr, BlockingCollection<Packet>> Ports = new();
-    private static readonly ConditionalWeakTable<SafeFileHandle, Binding> Bindings = new();
+    /// <summary>Each file's port queue.</summary>
+    private static readonly ConditionalWeakTable<SafeFileHandle, BlockingCollection<Packet>> Bindings = new();
     /// <summary>Requests queued but not yet started, the ones CancelIoEx can still abort.</summary>
     private static readonly HashSet<Request> Pending = new(ReferenceEqualityComparer.Instance);
     private static long lastPort;
@@ -77,19 +74,12 @@ internal static unsafe class NativeIo
     [DllImport("libc", SetLastError = true)]
     private static extern int fcntl(int fd, int command, int argument);
 
-    /// <summary>With no existing port, creates one and binds the file to it under the key.</summary>
+    /// <summary>Creates a port and binds the file to it.</summary>
     public static IntPtr CreateIoCompletionPort(SafeFileHandle file, IntPtr existingPort, nuint key, uint threads)
     {
-        if (existingPort == IntPtr.Zero)
-            Ports[existingPort = (IntPtr)Interlocked.Increment(ref lastPort)] = new();
-        if (!Ports.TryGetValue(existingPort, out var port))
-        {
-            lastError = ErrorInvalidHandle;
-            return IntPtr.Zero;
-        }
-
-        Bindings.AddOrUpdate(file, new Binding(port, key));
-        return existingPort;
+        var port = (IntPtr)Interlocked.Increment(ref lastPort);
+        Bindings.AddOrUpdate(file, Ports[port] = new());
+        return port;
     }
 
     public static bool ReadFile(SafeFileHandle file, byte* buffer, int count, IntPtr bytesRead, byte* overlapped) =>
@@ -100,7 +90,7 @@ internal static unsafe class NativeIo
 
     private static bool Queue(SafeFileHandle file, byte* buffer, int count, byte* overlapped, bool write)
     {
-        if (!Bindings.TryGetValue(file, out var binding))
+        if (!Bindings.TryGetValue(file, out var port))
         {
             lastError = ErrorInvalidHandle;
             return false;
@@ -108,7 +98,7 @@ internal static unsafe class NativeIo
 
         // OVERLAPPED.Offset and OffsetHigh sit at bytes 16 and 20.
         long offset = *(uint*)(overlapped + 16) | (long)*(uint*)(overlapped + 20) << 32;
-        var request = new Request(file, binding, (IntPtr)buffer, count, offset, (IntPtr)overlapped, write);
+        var request = new Request(file, port, (IntPtr)buffer, count, offset, (IntPtr)overlapped, write);
         lock (Pending) Pending.Add(request);
         ThreadPool.UnsafeQueueUserWorkItem(Execute, request, preferLocal: false);
         lastError = Win32Error.IoPending;
@@ -139,7 +129,7 @@ internal static unsafe class NativeIo
             error = ex.HResult & 0xFFFF;
         }
 
-        r.Binding.Port.Add(new Packet(r.Binding.Key, bytes, r.Overlapped, error));
+        r.Port.Add(new Packet(bytes, r.Overlapped, error));
     }
 
     /// <summary>
@@ -162,23 +152,22 @@ internal static unsafe class NativeIo
             return false;
         }
 
-        (bytes, key, overlapped, lastError) = (packet.Bytes, packet.Key, packet.Overlapped, packet.Error);
+        (bytes, overlapped, lastError) = (packet.Bytes, packet.Overlapped, packet.Error);
         return packet.Error == 0;
     }
 
-    /// <summary>Cancels the file's requests not yet started (all of them for a zero overlapped pointer).</summary>
+    /// <summary>Cancels all of the file's requests not yet started.</summary>
     public static bool CancelIoEx(SafeFileHandle file, IntPtr overlapped)
     {
         List<Request> cancelled;
         lock (Pending)
         {
-            cancelled = [.. Pending.Where(r => r.File == file && (overlapped == IntPtr.Zero || r.Overlapped == overlapped))];
+            cancelled = [.. Pending.Where(r => r.File == file)];
             Pending.ExceptWith(cancelled);
         }
 
         foreach (var r in cancelled)
-            r.Binding.Port.Add(new Packet(r.Binding.Key, 0, r.Overlapped, Win32Error.OperationAborted));
-        lastError = cancelled.Count > 0 ? 0 : ErrorNotFound;
+            r.Port.Add(new Packet(0, r.Overlapped, Win32Error.OperationAborted));
         return cancelled.Count > 0;
     }
 

@@ -25,7 +25,6 @@ internal static unsafe partial class Native
         public SimDisk? Disk { get; } = disk;
         public SimVolume? Volume { get; } = volume;
         public bool Access { get; } = access;
-        public long Position { get; set; }
     }
 
     private static readonly ConditionalWeakTable<SafeFileHandle, OpenDevice> Handles = new();
@@ -47,8 +46,6 @@ internal static unsafe partial class Native
     {
         if (interfaceClassGuid != DiskInterfaceGuid || memberIndex >= SimMachine.Current.Disks.Count)
             return Fail(ErrorNoMoreItems);
-        deviceInterfaceData.InterfaceClassGuid = interfaceClassGuid;
-        deviceInterfaceData.Flags = 1; // SPINT_ACTIVE
         deviceInterfaceData.Reserved = memberIndex + 1;
         return Succeed(true);
     }
@@ -130,7 +127,6 @@ internal static unsafe partial class Native
         }
         *(uint*)buffer = value.Value;
         bufferSize = sizeof(uint);
-        propertyType = 7;
         return CrSuccess;
     }
 
@@ -191,7 +187,7 @@ internal static unsafe partial class Native
         return error == 0 ? Succeed(true) : Fail(error);
     }
 
-    /// <summary>Reads sectors of a disk opened with read access, at the overlapped offset or the file position.</summary>
+    /// <summary>Reads sectors of a disk opened with read access, at the overlapped offset.</summary>
     public static bool ReadFile(
         SafeFileHandle file, byte* buffer, int numberOfBytesToRead, out int numberOfBytesRead, NativeOverlapped* overlapped)
     {
@@ -200,10 +196,8 @@ internal static unsafe partial class Native
             return Fail(ErrorInvalidHandle);
         if (!open.Access)
             return Fail(ErrorAccessDenied);
-        long offset = overlapped is null ? open.Position : (long)(uint)overlapped->OffsetHigh << 32 | (uint)overlapped->OffsetLow;
+        long offset = (long)(uint)overlapped->OffsetHigh << 32 | (uint)overlapped->OffsetLow;
         int error = StorageSimulator.Read(open.Disk, offset, numberOfBytesToRead, out numberOfBytesRead);
-        if (overlapped is null)
-            open.Position = offset + numberOfBytesRead;
         return error == 0 ? Succeed(true) : Fail(error);
     }
 
@@ -263,8 +257,6 @@ internal static unsafe partial class Native
             return Fail(ErrorFileNotFound);
         if (volume.FileSystem is null)
             return Fail(ErrorUnrecognizedVolume);
-        volumeSerialNumber = (uint)volume.Guid.GetHashCode();
-        maximumComponentLength = 255;
         return Copy(volume.Label ?? "", volumeNameBuffer, volumeNameSize)
             && Copy(volume.FileSystem, fileSystemNameBuffer, fileSystemNameSize);
     }

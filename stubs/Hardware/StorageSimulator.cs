@@ -20,7 +20,7 @@ internal static class StorageSimulator
 {
     private const int ErrorInvalidFunction = 1, ErrorCrc = 23, ErrorNotSupported = 50, ErrorInvalidParameter = 87,
         ErrorInsufficientBuffer = 122;
-    private const byte StatusOk = 0x50, StatusError = 0x51, Abort = 0x04;
+    private const byte StatusOk = 0x50, StatusError = 0x51;
 
     /// <summary>Answers one control code; returns the Win32 error, 0 on success.</summary>
     public static int Control(SimDisk? disk, SimVolume? volume, bool access, uint code, byte[] input, Span<byte> output,
@@ -45,9 +45,7 @@ internal static class StorageSimulator
             {
                 case Native.IoctlStorageGetDeviceNumber:
                     if (output.Length < 12) return ErrorInsufficientBuffer;
-                    Put32(output, 0, 7); // FILE_DEVICE_DISK
                     Put32(output, 4, disk.Number);
-                    Put32(output, 8, -1);
                     returned = 12;
                     return 0;
                 case Native.IoctlStorageQueryProperty:
@@ -117,10 +115,7 @@ internal static class StorageSimulator
                 }
                 int vendor = At(disk.Vendor), product = At(disk.Product), revision = At(disk.Revision), serial = At(disk.Serial);
                 answer = new byte[40 + strings.Length];
-                Put32(answer, 0, 40);
-                Put32(answer, 4, answer.Length);
                 answer[10] = (byte)(disk.Removable ? 1 : 0);
-                answer[11] = 1;
                 Put32(answer, 12, vendor);
                 Put32(answer, 16, product);
                 Put32(answer, 20, revision);
@@ -130,24 +125,16 @@ internal static class StorageSimulator
                 break;
             case 1: // StorageAdapterProperty
                 answer = new byte[32];
-                Put32(answer, 0, 32);
-                Put32(answer, 4, 32);
-                Put32(answer, 8, 128 * 1024);
                 answer[24] = (byte)disk.AdapterBusType;
                 break;
             case 4: // StorageDeviceWriteCacheProperty
                 if (disk.WriteCache is not { } cache) return ErrorNotSupported;
                 answer = new byte[28];
-                Put32(answer, 0, 28);
-                Put32(answer, 4, 28);
-                Put32(answer, 8, 2);
                 Put32(answer, 12, cache ? 2 : 1);
                 break;
             case 7 or 8: // StorageDeviceSeekPenaltyProperty, StorageDeviceTrimProperty
                 if ((property == 7 ? disk.SeekPenalty : disk.Trim) is not { } flag) return ErrorNotSupported;
                 answer = new byte[12];
-                Put32(answer, 0, 12);
-                Put32(answer, 4, 12);
                 answer[8] = (byte)(flag ? 1 : 0);
                 break;
             case 49 or 50: // protocol-specific: NVMe Identify or Get Log Page
@@ -177,9 +164,7 @@ internal static class StorageSimulator
         if (output.Length < 8 + offset + length)
             return ErrorInsufficientBuffer;
 
-        // STORAGE_PROTOCOL_DATA_DESCRIPTOR: Version, Size, the request's protocol data, then the data.
-        Put32(output, 0, 48);
-        Put32(output, 4, 48);
+        // STORAGE_PROTOCOL_DATA_DESCRIPTOR: Version and Size (left as they are), the request's protocol data, then the data.
         input.AsSpan(8, 40).CopyTo(output.Slice(8));
         data.AsSpan(0, Math.Min(length, data.Length)).CopyTo(output.Slice(8 + offset));
         returned = 8 + offset + length;
@@ -191,12 +176,6 @@ internal static class StorageSimulator
         returned = 0;
         if (output.Length < 32)
             return ErrorInsufficientBuffer;
-        output.Slice(0, 32).Clear();
-        Put64(output, 0, disk.Capacity / (255 * 63 * 512L));
-        Put32(output, 8, disk.Removable ? 11 : 12); // RemovableMedia, FixedMedia
-        Put32(output, 12, 255);
-        Put32(output, 16, 63);
-        Put32(output, 20, 512);
         Put64(output, 24, disk.Capacity);
         returned = 32;
         return 0;
@@ -215,7 +194,6 @@ internal static class StorageSimulator
         {
             SimPartition p = disk.Partitions[i];
             Span<byte> e = output.Slice(48 + i * 144, 144);
-            Put32(e, 0, disk.PartitionStyle == PartitionStyle.Mbr ? 0 : 1);
             Put64(e, 8, p.Offset);
             Put64(e, 16, p.Length);
             Put32(e, 24, p.Number);
@@ -238,12 +216,8 @@ internal static class StorageSimulator
         returned = 0;
         if (output.Length < 32)
             return ErrorInsufficientBuffer;
-        SimPartition? partition = disk.Partitions.FirstOrDefault(p => p.Number == volume.Partition);
-        output.Slice(0, 32).Clear();
         Put32(output, 0, 1);
         Put32(output, 8, disk.Number);
-        Put64(output, 16, partition?.Offset ?? 0);
-        Put64(output, 24, partition?.Length ?? volume.Size);
         returned = 32;
         return 0;
     }
@@ -257,14 +231,8 @@ internal static class StorageSimulator
         double seconds = (DateTime.UtcNow - SimMachine.Current.LoadedAt).TotalSeconds;
         long read = disk.Io.BytesRead + (long)(disk.Io.ReadRate * seconds) + disk.HostBytesRead;
         long written = disk.Io.BytesWritten + (long)(disk.Io.WriteRate * seconds);
-        output.Slice(0, 88).Clear();
         Put64(output, 0, read);
         Put64(output, 8, written);
-        Put32(output, 40, (int)(read / 65536));
-        Put32(output, 44, (int)(written / 65536));
-        Put64(output, 56, DateTime.UtcNow.ToFileTimeUtc());
-        Put32(output, 64, disk.Number);
-        Encoding.Unicode.GetBytes("PartMgr ", output.Slice(68, 16));
         returned = 88;
         return 0;
     }
@@ -286,7 +254,6 @@ internal static class StorageSimulator
         output.Slice(0, 16).Clear();
         Put32(output, 0, data?.Length ?? 0);
         output[4] = (byte)(ok ? 0 : 1); // SMART_IDE_ERROR
-        output[5] = (byte)(ok ? 0 : Abort);
         data?.CopyTo(output.Slice(16));
         returned = 16 + (data?.Length ?? 0);
         return 0;
@@ -302,7 +269,6 @@ internal static class StorageSimulator
         int length = BitConverter.ToInt32(input, 8), offset = (int)BitConverter.ToInt64(input, 24);
         bool ok = Ata(disk, input[40], input[41], input[42], input[43], input[44], input[46], out byte[]? data);
         input.AsSpan(0, 48).CopyTo(output);
-        output[40] = (byte)(ok ? 0 : Abort);
         output[46] = ok ? StatusOk : StatusError;
         if (data is not null && length >= data.Length && offset + data.Length <= output.Length)
             data.CopyTo(output.Slice(offset));
@@ -321,7 +287,7 @@ internal static class StorageSimulator
         if (input.Length < 56)
             return ErrorInvalidParameter;
         int cdbLength = input[6], length = BitConverter.ToInt32(input, 12);
-        int dataOffset = (int)BitConverter.ToInt64(input, 24), senseOffset = BitConverter.ToInt32(input, 32);
+        int dataOffset = (int)BitConverter.ToInt64(input, 24);
         byte[] c = input.AsSpan(36, Math.Min(16, cdbLength)).ToArray();
         byte[]? data = null;
         bool ok = (disk.Bridge?.ToLowerInvariant(), c.Length > 0 ? c[0] : 0) switch
@@ -336,14 +302,6 @@ internal static class StorageSimulator
 
         input.AsSpan(0, 56).CopyTo(output);
         output[2] = (byte)(ok ? 0 : 2); // GOOD or CHECK CONDITION
-        if (!ok && senseOffset + 18 <= output.Length)
-        {
-            output.Slice(senseOffset, 18).Clear();
-            output[senseOffset] = 0x70;
-            output[senseOffset + 2] = 0x05;  // ILLEGAL REQUEST
-            output[senseOffset + 7] = 10;
-            output[senseOffset + 12] = 0x20; // INVALID COMMAND OPERATION CODE
-        }
         if (ok && data is not null && dataOffset + Math.Min(length, data.Length) <= output.Length)
             data.AsSpan(0, Math.Min(length, data.Length)).CopyTo(output.Slice(dataOffset));
         returned = output.Length;
@@ -386,14 +344,11 @@ internal static class StorageSimulator
             case 0xD4 when ata.Features.Contains(FeatureKind.SelfTest):
                 return lbaLow switch
                 {
-                    0x00 => true, // off-line data collection
-                    0x01 or 0x81 => Start(disk, SelfTestKind.Short),
-                    0x02 or 0x82 => Start(disk, SelfTestKind.Extended),
+                    0x01 => Start(disk, SelfTestKind.Short),
+                    0x02 => Start(disk, SelfTestKind.Extended),
                     0x7F => Stop(disk),
                     _ => false,
                 };
-            case 0xD8 or 0xD9 or 0xDA:
-                return true;
             default:
                 return false;
         }
@@ -422,11 +377,6 @@ internal static class StorageSimulator
         {
             page[AtaSelfTestLog.ExecutionStatusOffset] = (byte)(AtaResult(last.Result) << 4);
         }
-        page[367] = 0x7B; // off-line data collection capabilities, self-test supported
-        page[368] = 0x03; // SMART capabilities
-        page[370] = 0x01; // error logging supported
-        page[372] = (byte)Math.Clamp((disk.ShortTestSeconds + 59) / 60, 1, 255);
-        page[373] = (byte)Math.Clamp((disk.ExtendedTestSeconds + 59) / 60, 1, 255);
         Seal(page);
         return page;
     }
@@ -435,7 +385,6 @@ internal static class StorageSimulator
     private static byte[] AtaSelfTestLogPage(SimDisk disk)
     {
         byte[] page = new byte[512];
-        page[0] = 1;
         var entries = disk.SelfTests.Take(21).Reverse().ToList(); // oldest first
         for (int i = 0; i < entries.Count; i++)
         {
@@ -480,13 +429,10 @@ internal static class StorageSimulator
         }
 
         long sectors = disk.Capacity / 512;
-        w[0] = 0x0040;
         Text(10, 10, ata.Serial);
         Text(23, 4, ata.Firmware);
         Text(27, 20, ata.Model);
-        w[47] = 0x8010;
         w[48] = (ushort)(0x4000 | Bits((Has(FeatureKind.Sed), 0)));
-        w[49] = 0x0300;
         w[60] = (ushort)Math.Min(sectors, 0x0FFFFFFF);
         w[61] = (ushort)(Math.Min(sectors, 0x0FFFFFFF) >> 16);
         if (ata.MaxSataGeneration is int max)
@@ -512,8 +458,6 @@ internal static class StorageSimulator
         byte[] data = new byte[512];
         for (int i = 0; i < 256; i++)
             BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(i * 2), w[i]);
-        data[510] = 0xA5;
-        data[511] = (byte)(256 - data.Take(511).Sum(b => b) % 256);
         return data;
     }
 
@@ -559,7 +503,6 @@ internal static class StorageSimulator
         BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(266), nvme.WarningTemperatureKelvin);
         BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(268), nvme.CriticalTemperatureKelvin);
         BinaryPrimitives.WriteUInt128LittleEndian(d.AsSpan(280), (UInt128)disk.Capacity);
-        BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(516), 1);
         BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(520), (ushort)(nvme.DatasetManagement ? 0x04 : 0));
         d[525] = (byte)(nvme.VolatileWriteCache ? 1 : 0);
         return d;

@@ -35,8 +35,6 @@ internal class ManagementObject(IReadOnlyDictionary<string, object?> properties,
 
 internal sealed class ManagementObjectCollection(IReadOnlyList<ManagementObject> objects) : IEnumerable, IDisposable
 {
-    public int Count => objects.Count;
-
     public IEnumerator GetEnumerator() => objects.GetEnumerator();
 
     public void Dispose()
@@ -77,7 +75,6 @@ internal sealed partial class ManagementObjectSearcher(string scope, string quer
     private static ManagementObject Encryptable(SimVolume volume) => new(new Dictionary<string, object?>
     {
         ["DeviceID"] = volume.Path,
-        ["DriveLetter"] = volume.MountPoints.FirstOrDefault(m => m.Length == 3)?[..2],
         ["ConversionStatus"] = volume.BitLocker switch
         {
             BitLockerState.NotEncrypted => 0u,
@@ -96,10 +93,6 @@ internal sealed partial class ManagementObjectSearcher(string scope, string quer
         new Dictionary<string, object?>
         {
             ["DeviceId"] = disk.Number.ToString(Globalization.CultureInfo.InvariantCulture),
-            ["FriendlyName"] = disk.Product,
-            ["SerialNumber"] = disk.Serial,
-            ["Size"] = (ulong)disk.Capacity,
-            ["BusType"] = (ushort)disk.BusType,
         },
         relatedClass => !string.Equals(relatedClass, "MSFT_StorageReliabilityCounter", StringComparison.OrdinalIgnoreCase)
             || disk.Reliability is null

@@ -32,6 +32,6 @@ public sealed class AsmediaNvmeBridgeProvider : ISmartProvider
     {
         byte[] data = new byte[length];
         byte[] cdb = [0xE6, opcode, 0, cdw10, 0, 0, 0, numdl, 0, 0, 0, 0, 0, 0, 0, 0];
-        return ScsiPassThrough.Execute(handle, cdb, data, true, out error) ? data : null;
+        return ScsiPassThrough.Execute(handle, cdb, data, out error) ? data : null;
     }
 }

@@ -28,11 +28,11 @@ public sealed class JMicronAtaBridgeProvider : ISmartProvider
         public byte[]? Execute(SafeFileHandle handle, AtaCommand command, out int error)
         {
             byte[] data = new byte[512];
-            return ScsiPassThrough.Execute(handle, Cdb(command, data.Length), data, true, out error) ? data : null;
+            return ScsiPassThrough.Execute(handle, Cdb(command, data.Length), data, out error) ? data : null;
         }
 
         public bool ExecuteNonData(SafeFileHandle handle, AtaCommand command, out int error) =>
-            ScsiPassThrough.Execute(handle, Cdb(command, 0), null, false, out error);
+            ScsiPassThrough.Execute(handle, Cdb(command, 0), null, out error);
 
         private static byte[] Cdb(AtaCommand c, int length) =>
         [

@@ -17,11 +17,11 @@ public sealed class SatTransport(bool ext) : IAtaTransport
     public byte[]? Execute(SafeFileHandle handle, AtaCommand command, out int error)
     {
         byte[] data = new byte[512];
-        return ScsiPassThrough.Execute(handle, Cdb(command, PioDataIn, 0x0E), data, true, out error) ? data : null;
+        return ScsiPassThrough.Execute(handle, Cdb(command, PioDataIn, 0x0E), data, out error) ? data : null;
     }
 
     public bool ExecuteNonData(SafeFileHandle handle, AtaCommand command, out int error) =>
-        ScsiPassThrough.Execute(handle, Cdb(command, NonData, 0x20), null, false, out error);
+        ScsiPassThrough.Execute(handle, Cdb(command, NonData, 0x20), null, out error);
 
     private byte[] Cdb(AtaCommand c, byte protocol, byte flags) => ext
         ? [0x85, (byte)(protocol << 1), flags, 0, c.Features, 0, c.SectorCount, 0, c.LbaLow, 0, c.LbaMid, 0, c.LbaHigh, 0xA0, c.Command, 0]

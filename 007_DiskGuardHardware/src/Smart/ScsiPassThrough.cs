@@ -13,13 +13,10 @@ namespace DiskGuard.Hardware.Smart;
 internal static class ScsiPassThrough
 {
     private const int Header = 56, SenseSize = 32, DataOffset = Header + SenseSize;
-    private const byte DataOut = 0, DataIn = 1, NoData = 2;
+    private const byte DataIn = 1, NoData = 2;
 
-    /// <summary>
-    /// Runs <paramref name="cdb"/>; with <paramref name="dataIn"/> the answer is copied into
-    /// <paramref name="data"/>, otherwise <paramref name="data"/> (if any) is sent to the device.
-    /// </summary>
-    public static bool Execute(SafeFileHandle handle, ReadOnlySpan<byte> cdb, byte[]? data, bool dataIn, out int error)
+    /// <summary>Runs <paramref name="cdb"/>; the answer, if any, is copied into <paramref name="data"/>.</summary>
+    public static bool Execute(SafeFileHandle handle, ReadOnlySpan<byte> cdb, byte[]? data, out int error)
     {
         int length = data?.Length ?? 0;
         byte[] buffer = new byte[DataOffset + length];
@@ -27,19 +24,17 @@ internal static class ScsiPassThrough
         BitConverter.TryWriteBytes(s.Slice(0, 2), (ushort)Header);
         s[6] = (byte)cdb.Length;
         s[7] = SenseSize;
-        s[8] = length == 0 ? NoData : dataIn ? DataIn : DataOut;
+        s[8] = length == 0 ? NoData : DataIn;
         BitConverter.TryWriteBytes(s.Slice(12, 4), length);
         BitConverter.TryWriteBytes(s.Slice(16, 4), 10);
         BitConverter.TryWriteBytes(s.Slice(24, 8), (long)DataOffset);
         BitConverter.TryWriteBytes(s.Slice(32, 4), Header);
         cdb.CopyTo(s.Slice(36, 16));
-        if (!dataIn && data is not null)
-            data.CopyTo(s.Slice(DataOffset));
 
         error = Ioctl.Send(handle, Native.IoctlScsiPassThrough, buffer, buffer.Length, out _);
         if (error == 0 && buffer[2] != 0)
             error = Native.ErrorIoDevice;
-        if (error == 0 && dataIn && data is not null)
+        if (error == 0 && data is not null)
             s.Slice(DataOffset, length).CopyTo(data);
         return error == 0;
     }
