@@ -28,7 +28,7 @@ internal static class StorageSimulator
     {
         returned = 0;
         if (code == Native.IoctlVolumeGetVolumeDiskExtents)
-            return volume is null ? ErrorInvalidFunction : Extents(disk!, volume, output, out returned);
+            return volume is null ? ErrorInvalidFunction : Extents(disk!, output, out returned);
         if (disk is null)
             return ErrorInvalidFunction;
 
@@ -211,7 +211,7 @@ internal static class StorageSimulator
         return 0;
     }
 
-    private static int Extents(SimDisk disk, SimVolume volume, Span<byte> output, out int returned)
+    private static int Extents(SimDisk disk, Span<byte> output, out int returned)
     {
         returned = 0;
         if (output.Length < 32)
