@@ -28,12 +28,12 @@ public sealed class ScanlinesEffect : EffectElement
         // The brush is rebuilt on every render. Strength is used as a 0 to 1 fraction of the alpha
         // byte, so CrtEffect's 0.22 yields 56.
         var b = new DrawingBrush(new GeometryDrawing(Frozen(Color.FromArgb((byte)(255 * strength), 0, 0, 0)), null,
-            new RectangleGeometry(new Rect(0, 0, 1, 1))))
+            new RectangleGeometry(new Rect(0, 0, 4, 1))))
         {
             TileMode = TileMode.Tile,
             Viewport = new Rect(0, 0, 4, 3),
             ViewportUnits = BrushMappingMode.Absolute,
-            Viewbox = new Rect(0, 0, 1, 3),
+            Viewbox = new Rect(0, 0, 4, 3),
             ViewboxUnits = BrushMappingMode.Absolute,
             Stretch = Stretch.None,
             AlignmentX = AlignmentX.Left,

@@ -81,9 +81,9 @@ public sealed class DriveMonitor : IDisposable
                     using CancellationTokenSource due = CancellationTokenSource.CreateLinkedTokenSource(stop, _wake.Token);
                     await Task.Delay(untilDue, due.Token).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) when (!stop.IsCancellationRequested)
+                catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException && !stop.IsCancellationRequested)
                 {
-                    continue; // woken up by settings change — recalculate
+                    continue; // woken up by settings change, or its source already replaced — recalculate
                 }
                 catch (OperationCanceledException)
                 {
@@ -100,7 +100,7 @@ public sealed class DriveMonitor : IDisposable
                     await Task.Delay(interval, idle.Token).ConfigureAwait(false);
                     continue;
                 }
-                catch (OperationCanceledException) when (!stop.IsCancellationRequested)
+                catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException && !stop.IsCancellationRequested)
                 {
                     continue;
                 }
@@ -239,6 +239,10 @@ public sealed class DriveMonitor : IDisposable
         try { _loop?.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
         _stop.Dispose();
         _wake.Dispose();
-        _scanLock.Dispose();
+        // A scan still running releases the lock later, so the lock is disposed only when free.
+        if (_scanLock.Wait(0))
+        {
+            _scanLock.Dispose();
+        }
     }
 }

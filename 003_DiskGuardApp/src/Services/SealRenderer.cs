@@ -196,7 +196,7 @@ public static class SealRenderer
         // Each character is measured as its own FormattedText so it can be rotated separately;
         // kerning between characters is therefore not applied.
         var glyphs = text.Select(ch => new FormattedText(ch.ToString(), System.Globalization.CultureInfo.InvariantCulture,
-            FlowDirection.LeftToRight, tf, size, brush, dpi)).ToList();
+            FlowDirection.LeftToRight, tf, size, brush, dpi / 96)).ToList();
         // Total angle in degrees is arc length over radius, with 12% extra spacing. For example,
         // 30 px of glyphs at radius 266.4 gives 30 × 1.12 / 266.4 ≈ 0.126 rad ≈ 7.2°.
         double totalDeg = glyphs.Sum(g => g.WidthIncludingTrailingWhitespace) * 1.12 / radius * 180 / Math.PI;
@@ -234,13 +234,13 @@ public static class SealRenderer
                                      Brush brush, double x, double centerY, double maxWidth, double dpi)
     {
         var ft = new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
-            FlowDirection.LeftToRight, tf, size, brush, dpi);
+            FlowDirection.LeftToRight, tf, size, brush, dpi / 96);
         // Text wider than maxWidth is remeasured at a proportionally smaller font size, for
         // example width 400 with a cap of 300 gives size × 0.75. The text is then centred on x and
         // on centerY by half its width and height.
         if (ft.Width > maxWidth)
             ft = new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight, tf, size * maxWidth / ft.Width, brush, dpi);
+                FlowDirection.LeftToRight, tf, size * maxWidth / ft.Width, brush, dpi / 96);
         dc.DrawText(ft, new Point(x - ft.Width / 2, centerY - ft.Height / 2));
     }
 }

@@ -55,8 +55,8 @@ public sealed class UpdateCheckService
             var version = json?["version"]?.GetValue<string>();
             var downloadUrl = json?["url"]?.GetValue<string>();
             // Comparison uses System.Version ordering, so a remote "1.10.0" beats a local "1.9.0".
-            // An equal version, or either string failing to parse, falls through to null.
-            if (version is not null && Version.TryParse(version, out var remote)
+            // An equal version, either string failing to parse, or a missing url falls through to null.
+            if (version is not null && downloadUrl is not null && Version.TryParse(version, out var remote)
                 && Version.TryParse(AppInfo.Version, out var local) && remote > local)
             {
                 _logger.LogInformation("Update available: {Version}", version);

@@ -162,9 +162,15 @@ public sealed partial class ToolsViewModel : ObservableObject
             DrivesB.Add(new DriveOption(d, () => CompareWith, SelectB));
         }
 
-        // Falls back to the first drive when the old key is gone; becomes null only when the list
-        // is empty.
-        Selected = _main.Drives.FirstOrDefault(d => d.Key == selectedKey) ?? _main.Drives.FirstOrDefault();
+        // Falls back to the first drive when the old key is gone, except during a scan, which keeps
+        // its drive; becomes null only when the list is empty. A new drive drops the old scan results.
+        Selected = _main.Drives.FirstOrDefault(d => d.Key == selectedKey) ?? (IsScanning ? Selected : _main.Drives.FirstOrDefault());
+        if (Selected?.Key != selectedKey)
+        {
+            Map = null;
+            ScanStatus = null;
+            ScanSummary = null;
+        }
         // Prefers the remembered comparison drive unless it is now the primary, then any other
         // drive, then the primary itself, so a single drive is compared with itself. Example:
         // drives X and Y, Selected X, old compare key X gives Y.
