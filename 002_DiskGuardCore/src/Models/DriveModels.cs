@@ -136,11 +136,11 @@ public sealed record PhysicalDrive
         Identity?.Firmware ?? Firmware ?? "";
 
     /// <summary>
-    /// Device serial for display. Prefers ATA IDENTIFY, falls back to
+    /// Device serial for display. Prefers a non-empty ATA IDENTIFY serial, falls back to
     /// <see cref="SerialNumber"/>, else an empty string.
     /// </summary>
     public string DisplaySerial =>
-        Identity?.SerialNumber ?? SerialNumber ?? "";
+        Identity?.SerialNumber is { Length: > 0 } serial ? serial : SerialNumber ?? "";
 
     /// <summary>
     /// Display model. Prefer dedicated ATA IDENTIFY model when available.
