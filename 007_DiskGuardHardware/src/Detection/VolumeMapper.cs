@@ -3,7 +3,7 @@
  * every volume with the FindFirstVolume/FindNextVolume pair and opens each one to read its disk
  * extents. It then adds the label, file system, space figures, mount points and an encryption
  * state taken from a table read once before the walk. A volume spanning several disks is added to
- * each disk's list as the same VolumeInfo. Volumes that fail with I/O or access errors are skipped
+ * each disk's list once, as the same VolumeInfo. Volumes that fail with I/O or access errors are skipped
  * one at a time, so one bad volume does not end the walk.
  */
 using System.Runtime.InteropServices;
@@ -56,7 +56,7 @@ public static class VolumeMapper
 
                         VolumeInfo info = WithDetails(new VolumeInfo(volume, GetMountPoints(volume)), bitLocker);
 
-                        foreach (int disk in disks)
+                        foreach (int disk in disks.Distinct())
                         {
                             // Lists are created on first use, so only disks that hold at least one
                             // volume get a key.
