@@ -1,6 +1,6 @@
 /*
  * STAND-IN for Windows: builds for other systems compile this file in place of
- * 006_DiskGuardBenchmark/src/NativeIo.cs, the kernel32 declarations, with the same members. It does
+ * src/DiskGuard.Benchmark/NativeIo.cs, the kernel32 declarations, with the same members. It does
  * real file I/O on the folder it is given. CreateFile opens a real file descriptor; ReadFile and
  * WriteFile take the offset from the OVERLAPPED the engine builds, answer ERROR_IO_PENDING and run
  * on the thread pool; each finished request is queued on the file's completion port with its byte

@@ -1,6 +1,6 @@
 /*
  * STAND-IN (not part of DiskGuard; compiled off Windows only, in place of
- * 007_DiskGuardHardware/src/Interop/Native.cs). The same SetupAPI, CfgMgr32, kernel32 and shell32
+ * src/DiskGuard.Hardware/Interop/Native.cs). The same SetupAPI, CfgMgr32, kernel32 and shell32
  * functions, answered from the simulated machine (SimMachine, read from stubs/machine.json or the
  * file named by DISKGUARD_MACHINE) instead of Windows: the disk interfaces and device tree, device
  * handles, control codes (through StorageSimulator), sector reads and volumes. Handles are real file
