@@ -97,7 +97,7 @@ public static class ReportBuilder
             Confidence: t[$"Confidence_{life.Confidence}"],
             Basis: life.Basis == EstimateBasis.History
                 ? t.Format("Life_Basis_History", Math.Round(life.HistoryDays).ToString("N0", t.Culture))
-                : t.Format("Life_Basis_PowerOnHours", 8.0),
+                : t.Format("Life_Basis_PowerOnHours", LifetimeEstimator.AssumedHoursPerDay),
             Headline: life.YearsRemaining is not { } ys ? t["Life_Unknown"]
                 : ys > 20 ? t.Format("Life_YearsMore", 20)
                 : t.Format("Life_Years", ys.ToString(ys < 10 ? "0.0" : "0", t.Culture)));
