@@ -56,7 +56,7 @@ public sealed partial class Formatter
         else
         {
             // Below one megabyte, all three parts are the same byte text.
-            human = $"{Text.Format("Format_Bytes", bytes)}";
+            human = Text.Format("Format_Bytes", bytes);
             iec = Text.Format("Format_Bytes", bytes);
         }
         // The exact byte count is always the third part, formatted by the text source in its
