@@ -58,7 +58,7 @@ public static class Program
             Console.Error.WriteLine(text.Format("Cli_UsageError", error));
             Console.Error.WriteLine();
             Console.Error.WriteLine(Help(text));
-            return 64;
+            return (int)HealthExitCode.UsageError;
         }
         // Parse falls back to Help when no command is given, so running with no arguments prints
         // help and returns 0.
@@ -86,7 +86,7 @@ public static class Program
             if (drives.Count == 0)
             {
                 Console.Error.WriteLine(text["Cli_NoDrives"]);
-                return 5;
+                return (int)HealthExitCode.NoDrives;
             }
 
             var fmt = new Formatter(text, new Units(
@@ -105,7 +105,7 @@ public static class Program
                                         or System.ComponentModel.Win32Exception)
         {
             Console.Error.WriteLine(text.Format("Cli_Failed", ex.Message));
-            return 70;
+            return (int)HealthExitCode.Failure;
         }
     }
 
