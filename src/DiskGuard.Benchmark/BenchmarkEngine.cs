@@ -39,9 +39,9 @@ public sealed partial class BenchmarkEngine
             var startTicks = new long[depth];
             var latencies = new List<long>(spec.Random ? 1 << 18 : 1 << 12);
             var rng = new Random(unchecked((int)Stopwatch.GetTimestamp()));
-            // Despite the name, this is the tick count of one tenth of a second, which is the
+            // The tick count of one tenth of a second, which is the
             // width of each perInterval bucket.
-            long ticksPerSecond = Stopwatch.Frequency / 10;
+            long ticksPerInterval = Stopwatch.Frequency / 10;
             var perInterval = new List<long>();
             long nextSeq = 0, issued = 0, bytes = 0, ops = 0;
             int outstanding = 0;
@@ -145,7 +145,7 @@ public sealed partial class BenchmarkEngine
 
                     // A completion 0.35 s after start lands in bucket 3; any skipped buckets are
                     // filled with zero.
-                    int interval = (int)((now - start) / ticksPerSecond);
+                    int interval = (int)((now - start) / ticksPerInterval);
                     while (perInterval.Count <= interval) perInterval.Add(0);
                     perInterval[interval] += bytesDone;
 
