@@ -175,7 +175,7 @@ public sealed partial class BenchmarkEngine
             Array.Sort(sorted);
             // Ticks times this factor give microseconds, so both latency figures are in
             // microseconds.
-            double toSeconds = 1e6 / Stopwatch.Frequency;
+            double toMicroseconds = 1e6 / Stopwatch.Frequency;
 
             double? first = null, last = null;
             // The last bucket, which may be partial, is left out. For example, 50 buckets give
@@ -193,8 +193,8 @@ public sealed partial class BenchmarkEngine
             return new RunMeasurement(
                 BenchmarkStatistics.MegabytesPerSecond(bytes, seconds),
                 seconds > 0 ? ops / seconds : 0,
-                sorted.Length == 0 ? 0 : sorted.Average() * toSeconds,
-                BenchmarkStatistics.Percentile(sorted, 99) * toSeconds,
+                sorted.Length == 0 ? 0 : sorted.Average() * toMicroseconds,
+                BenchmarkStatistics.Percentile(sorted, 99) * toMicroseconds,
                 bytes,
                 seconds)
             {
