@@ -71,7 +71,7 @@ public sealed partial class BenchmarkEngine
                 new Span<byte>(ov, 32).Clear();
                 *(uint*)(ov + 16) = (uint)offset;
                 *(uint*)(ov + 20) = (uint)(offset >> 32);
-                byte* buf = (byte*)((IntPtr)buffer + (long)slot * block);
+                byte* buf = buffer + (long)slot * block;
 
                 startTicks[slot] = Stopwatch.GetTimestamp();
                 bool ok = dir == IoDirection.Read
@@ -103,11 +103,10 @@ public sealed partial class BenchmarkEngine
                 while (outstanding > 0)
                 {
                     uint bytesDone;
-                    nuint key;
                     IntPtr overlapped;
                     // The one-second timeout lets the loop notice cancellation while nothing
                     // completes.
-                    if (!NativeIo.GetQueuedCompletionStatus(port, out bytesDone, out key, out overlapped, 1000))
+                    if (!NativeIo.GetQueuedCompletionStatus(port, out bytesDone, out _, out overlapped, 1000))
                     {
                         int error = NativeIo.LastError;
                         if (overlapped == IntPtr.Zero)

@@ -53,7 +53,7 @@ internal static unsafe class NativeIo
             var fileAccess = ((access & GenericRead) != 0 ? FileAccess.Read : 0) | ((access & GenericWrite) != 0 ? FileAccess.Write : 0);
             // The dispositions have FileMode's numbers, the share bits FileShare's and the high
             // FILE_FLAG_ bits FileOptions'.
-            var handle = File.OpenHandle(path, (FileMode)disposition, fileAccess, (FileShare)share, (FileOptions)(int)(flags & 0xFC000000));
+            var handle = File.OpenHandle(path, (FileMode)disposition, fileAccess, (FileShare)share, (FileOptions)(flags & 0xFC000000));
             if ((flags & FileFlagNoBuffering) != 0 && OperatingSystem.IsLinux())
             {
                 // F_GETFL 3, F_SETFL 4; O_DIRECT has another number on ARM.
