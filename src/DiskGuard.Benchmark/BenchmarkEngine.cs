@@ -39,9 +39,9 @@ public sealed partial class BenchmarkEngine
             var startTicks = new long[depth];
             var latencies = new List<long>(spec.Random ? 1 << 18 : 1 << 12);
             var rng = new Random(unchecked((int)Stopwatch.GetTimestamp()));
-            // Despite the name, this is the tick count of one tenth of a second, which is the
+            // The tick count of one tenth of a second, which is the
             // width of each perInterval bucket.
-            long ticksPerSecond = Stopwatch.Frequency / 10;
+            long ticksPerInterval = Stopwatch.Frequency / 10;
             var perInterval = new List<long>();
             long nextSeq = 0, issued = 0, bytes = 0, ops = 0;
             int outstanding = 0;
@@ -71,7 +71,7 @@ public sealed partial class BenchmarkEngine
                 new Span<byte>(ov, 32).Clear();
                 *(uint*)(ov + 16) = (uint)offset;
                 *(uint*)(ov + 20) = (uint)(offset >> 32);
-                byte* buf = (byte*)((IntPtr)buffer + (long)slot * block);
+                byte* buf = buffer + (long)slot * block;
 
                 startTicks[slot] = Stopwatch.GetTimestamp();
                 bool ok = dir == IoDirection.Read
@@ -103,11 +103,10 @@ public sealed partial class BenchmarkEngine
                 while (outstanding > 0)
                 {
                     uint bytesDone;
-                    nuint key;
                     IntPtr overlapped;
                     // The one-second timeout lets the loop notice cancellation while nothing
                     // completes.
-                    if (!NativeIo.GetQueuedCompletionStatus(port, out bytesDone, out key, out overlapped, 1000))
+                    if (!NativeIo.GetQueuedCompletionStatus(port, out bytesDone, out _, out overlapped, 1000))
                     {
                         int error = NativeIo.LastError;
                         if (overlapped == IntPtr.Zero)
@@ -145,7 +144,7 @@ public sealed partial class BenchmarkEngine
 
                     // A completion 0.35 s after start lands in bucket 3; any skipped buckets are
                     // filled with zero.
-                    int interval = (int)((now - start) / ticksPerSecond);
+                    int interval = (int)((now - start) / ticksPerInterval);
                     while (perInterval.Count <= interval) perInterval.Add(0);
                     perInterval[interval] += bytesDone;
 
@@ -175,7 +174,7 @@ public sealed partial class BenchmarkEngine
             Array.Sort(sorted);
             // Ticks times this factor give microseconds, so both latency figures are in
             // microseconds.
-            double toSeconds = 1e6 / Stopwatch.Frequency;
+            double toMicroseconds = 1e6 / Stopwatch.Frequency;
 
             double? first = null, last = null;
             // The last bucket, which may be partial, is left out. For example, 50 buckets give
@@ -193,8 +192,8 @@ public sealed partial class BenchmarkEngine
             return new RunMeasurement(
                 BenchmarkStatistics.MegabytesPerSecond(bytes, seconds),
                 seconds > 0 ? ops / seconds : 0,
-                sorted.Length == 0 ? 0 : sorted.Average() * toSeconds,
-                BenchmarkStatistics.Percentile(sorted, 99) * toSeconds,
+                sorted.Length == 0 ? 0 : sorted.Average() * toMicroseconds,
+                BenchmarkStatistics.Percentile(sorted, 99) * toMicroseconds,
                 bytes,
                 seconds)
             {
