@@ -42,8 +42,8 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
 
         if (ctx.Bus == BusKind.Nvme)
         {
-            var data = NvmeSmartProvider.Query(ctx.Handle, 50, 2, 6, 0, 564,
-                out var e);
+            var data = NvmeSmartProvider.Query(ctx.Handle, NvmeSmartProvider.DeviceProtocolSpecific,
+                NvmeSmartProvider.DataTypeLogPage, NvmeSmartProvider.LogSelfTest, 0, NvmeSelfTestLog.Size, out var e);
             if (data == null)
                 return new SelfTestState(false, false, null, [],
                     $"NVMe Log Page 06h not available (Win32 error {e})");
@@ -91,7 +91,7 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
                 SelfTestAction.Extended => 2u,
                 _ => 0xFu,
             };
-            var ok = NvmeAdminCommand(ctx.Handle, NvmeOpcodeDeviceSelfTest, 0xFFFFFFFF, cdw10,
+            var ok = NvmeAdminCommand(ctx.Handle, NvmeOpcodeDeviceSelfTest, NvmeSmartProvider.AllNamespaces, cdw10,
                 out var e);
             logger.LogInformation("NVMe self-test {Action} on disk {Disk}: {Result} ({Error})", action,
                 diskNumber, ok, e);
@@ -142,7 +142,7 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
         s[80] = opcode;
         BitConverter.TryWriteBytes(s.Slice(84, 4), nsid);
         BitConverter.TryWriteBytes(s.Slice(120, 4), cdw10);            // 01h short, 02h extended, 0Fh abort
-        var free = Ioctl.Send(h, 0x2DD3C0u,                            // IOCTL_STORAGE_PROTOCOL_COMMAND
+        var free = Ioctl.Send(h, Native.IoctlStorageProtocolCommand,
             buf, buf.Length, out _);
         // Even when the ioctl call succeeds, the dword at offset 16 must equal 1; any other value
         // is returned negated, so 5 becomes -5 in error.

@@ -15,10 +15,10 @@ namespace DiskGuard.Hardware.Smart;
 public sealed class NvmeSmartProvider : ISmartProvider
 {
     // STORAGE_PROPERTY_ID, STORAGE_PROTOCOL_NVME_DATA_TYPE and the log identifiers used here.
-    private const uint AdapterProtocolSpecific = 49, DeviceProtocolSpecific = 50;
-    private const uint DataTypeIdentify = 1, DataTypeLogPage = 2;
-    private const uint IdentifyController = 1, LogError = 1, LogHealth = 2, LogSelfTest = 6;
-    private const uint AllNamespaces = 0xFFFFFFFF;
+    internal const uint AdapterProtocolSpecific = 49, DeviceProtocolSpecific = 50;
+    internal const uint DataTypeIdentify = 1, DataTypeLogPage = 2;
+    internal const uint IdentifyController = 1, LogError = 1, LogHealth = 2, LogSelfTest = 6;
+    internal const uint AllNamespaces = 0xFFFFFFFF;
     private const int ProtocolTypeNvme = 3;
     /// <summary>STORAGE_PROPERTY_QUERY header (8) plus STORAGE_PROTOCOL_SPECIFIC_DATA (40).</summary>
     private const int QueryHeader = 8, ProtocolData = 40;
