@@ -142,13 +142,13 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
         s[80] = opcode;
         BitConverter.TryWriteBytes(s.Slice(84, 4), nsid);
         BitConverter.TryWriteBytes(s.Slice(120, 4), cdw10);            // 01h short, 02h extended, 0Fh abort
-        var free = Ioctl.Send(h, Native.IoctlStorageProtocolCommand,
+        var result = Ioctl.Send(h, Native.IoctlStorageProtocolCommand,
             buf, buf.Length, out _);
         // Even when the ioctl call succeeds, the dword at offset 16 must equal 1; any other value
         // is returned negated, so 5 becomes -5 in error.
-        if (free == 0 && BitConverter.ToUInt32(buf, 16) != 1u) free = -(int)BitConverter.ToUInt32(buf, 16);
+        if (result == 0 && BitConverter.ToUInt32(buf, 16) != 1u) result = -(int)BitConverter.ToUInt32(buf, 16);
         // The command counts as accepted only when error ends up 0.
-        return (error = free) == 0;
+        return (error = result) == 0;
     }
 
     /// <summary>Transports for directly attached drives, tried in order.</summary>
