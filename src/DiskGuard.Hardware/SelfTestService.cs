@@ -65,7 +65,7 @@ public sealed class SelfTestService(ILogger<SelfTestService> logger)
             if (page == null || !AtaSmartParser.IsValidPage(page)) continue;
             var (running, percent, _) = AtaSelfTestLog.ExecutionStatus(page);
             var entries = log is { } p && AtaSmartParser.IsValidPage(p)
-                ? AtaSelfTestLog.Parse(p) : (IReadOnlyList<SelfTestEntry>)Array.Empty<SelfTestEntry>();
+                ? AtaSelfTestLog.Parse(p) : Array.Empty<SelfTestEntry>();
             return new SelfTestState(true, running, percent, entries);
         }
         return new SelfTestState(false, false, null, [], "No self-test access through this connection.");
