@@ -113,31 +113,31 @@ public static class RawValueDecoder
 
         // Byte-wise layout: byte 0 = current, byte 2 = lifetime min, byte 3 = lifetime max,
         // bytes 4-5 zero.
-        int seagate = b[0];
+        int current = b[0];
         // Example: bytes 35 00 20 50 00 00 pass, giving current 35, min 20 and max 50.
         bool seagateSane = Plausible(b[2]) && Plausible(b[3])
-            && b[2] <= seagate && seagate <= b[3]
+            && b[2] <= current && current <= b[3]
             && b[4] == 0 && b[5] == 0;
 
         if (seagateSane)
-            return DecodedValue.TemperatureOf(seagate, b[2], b[3]);
+            return DecodedValue.TemperatureOf(current, b[2], b[3]);
 
         // Generic layout: byte 0 = current, bytes 2-3 LE min, bytes 4-5 LE max.
-        int current = b[2] | b[3] << 8; // min = bytes 2-3 LE
+        int low = b[2] | b[3] << 8; // min = bytes 2-3 LE
         int max = b[4] | b[5] << 8;     // max = bytes 4-5 LE
         // Example: bytes 40 00 25 00 55 00 fail the byte-wise check because byte 3 is 0. Here they
         // give 25 and 55, which bracket 40, so the result is current 40, min 25, max 55.
-        if (Plausible(current) && Plausible(max))
+        if (Plausible(low) && Plausible(max))
         {
-            int min = Math.Min(current, max); // either order is accepted
-            max = Math.Max(current, max);
+            int min = Math.Min(low, max); // either order is accepted
+            max = Math.Max(low, max);
             // The current reading must lie within the range, otherwise the layout is rejected and
             // only byte 0 is reported.
-            if (min <= seagate && seagate <= max)
-                return DecodedValue.TemperatureOf(seagate, min, max);
+            if (min <= current && current <= max)
+                return DecodedValue.TemperatureOf(current, min, max);
         }
 
         // No recognized min/max: byte 0 is reported as the current reading.
-        return DecodedValue.TemperatureOf(seagate);
+        return DecodedValue.TemperatureOf(current);
     }
 }
