@@ -104,7 +104,7 @@ public static class LifetimeEstimator
             : null;
 
         double? tbPerDay = null;
-        double? yearsByWear = null;
+        double? wearPerDay = null;
         var basis = EstimateBasis.PowerOnHours;
         // Points are oldest first, so the span is last minus first timestamp; one or no points
         // gives 0, which never reaches MinHistoryDays.
@@ -132,19 +132,18 @@ public static class LifetimeEstimator
             // Wear must strictly rise to count; a flat or falling wear fit leaves the wear rate
             // unset, and the fallback will not fill it when the write fit succeeded.
             if (wearFit is not null && wearFit.Slope > 0)
-                yearsByWear = wearFit.Slope; // percent per day
+                wearPerDay = wearFit.Slope; // percent per day
         }
 
         // Fallback: average over power-on hours.
         if (tbPerDay is null &&
-            metrics.PowerOnHours is { } pohRaw && pohRaw > 0)
+            metrics.PowerOnHours is { } poh && poh > 0)
         {
-            ulong poh = pohRaw;
             // Average over assumed active days: 5 TB over 2000 hours gives 5 / 2000 * 8 = 0.02 TB
             // per day, and the wear rate below is percent per day the same way.
             tbPerDay = writtenTbytes.Value / poh * AssumedHoursPerDay;
             if (used is not null && used.Value > 0)
-                yearsByWear = used.Value / poh * AssumedHoursPerDay;
+                wearPerDay = used.Value / poh * AssumedHoursPerDay;
         }
 
         // Remaining budget over yearly writes: 597.5 TB / (0.02 * 365.25) ≈ 81.8 years.
@@ -154,8 +153,8 @@ public static class LifetimeEstimator
 
         // Remaining wear over yearly wear: with 7 percent used at 0.028 percent per day, 93 /
         // (0.028 * 365.25) ≈ 9.1 years.
-        double? yearsByWearFinal = used is not null && yearsByWear is > 0
-            ? Math.Max(0, 100.0 - used.Value) / (yearsByWear.Value * 365.25)
+        double? yearsByWearFinal = used is not null && wearPerDay is > 0
+            ? Math.Max(0, 100.0 - used.Value) / (wearPerDay.Value * 365.25)
             : null;
 
         // The pessimistic estimate wins; in the example above 9.1 years from wear beats 81.8 from
