@@ -3,6 +3,8 @@
  * a run needs. Every member is static and stateless, and each meets degenerate input (zero time,
  * no samples, no earlier value) with a fixed result or an exception instead of dividing by zero.
  */
+using DiskGuard.Core.Decoding;
+
 namespace DiskGuard.Core.Benchmark;
 
 /// <summary>
@@ -15,7 +17,7 @@ public static class BenchmarkStatistics
     /// Decimal megabytes per second, based on 10^6 bytes.
     /// </summary>
     public static double MegabytesPerSecond(long bytes, double seconds) =>
-        seconds <= 0 ? 0 : bytes / 1_000_000.0 / seconds;
+        seconds <= 0 ? 0 : bytes / ByteSize.MB / seconds;
 
     /// <summary>
     /// The Nth percentile of an ascending-sorted span using the nearest-rank

@@ -7,6 +7,7 @@
  * beyond the arguments is read.
  */
 using DiskGuard.Core.Assessment;
+using DiskGuard.Core.Decoding;
 
 namespace DiskGuard.Core.Health;
 
@@ -86,7 +87,7 @@ public static class LifetimeEstimator
 
         // Decimal terabytes are used, so 2.5e12 bytes becomes 2.5; a missing counter stays null so
         // the following check can tell no data from zero.
-        double? writtenTbytes = metrics.HostBytesWritten is { } written ? (double)written / 1e12 : null;
+        double? writtenTbytes = metrics.HostBytesWritten is { } written ? (double)written / ByteSize.TB : null;
         // Wear used is the complement of life remaining, so 93 percent remaining gives 7 percent
         // used.
         double? used = metrics.LifeRemainingPercent is { } l ? 100 - l : null;
@@ -119,7 +120,7 @@ public static class LifetimeEstimator
             // Bytes are scaled to terabytes before fitting, so the slope is used directly as
             // terabytes per day.
             var tbFit = TrendAnalyzer.FitOverDays(
-                history.Points, p => p.HostWrittenBytes is { } bytes ? bytes / 1e12 : null);
+                history.Points, p => p.HostWrittenBytes is { } bytes ? bytes / ByteSize.TB : null);
             var wearFit = TrendAnalyzer.FitOverDays(history.Points, p => p.WearUsedPercent);
 
             // A zero slope is accepted and marks the basis as History, which skips the fallback
