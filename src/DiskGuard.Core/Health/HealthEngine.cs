@@ -124,7 +124,7 @@ public static class HealthEngine
     private static void AddWear(List<HealthFactor> f, int usedPercent)
     {
         if (usedPercent <= 0) return;
-        if (usedPercent >= 100) { f.Add(new HealthFactor(FactorKind.WearExhausted, WatchFrom, Severity.Caution) { Value = usedPercent }); return; }
+        if (usedPercent >= 100) { f.Add(new HealthFactor(FactorKind.WearExhausted, 60, Severity.Caution) { Value = usedPercent }); return; }
         // Up to 80% used the penalty is 0.3 per point, with halves rounded up (50% gives 15, 80%
         // gives 24); above that each point costs 1.5 (90% gives 39). Below 2% the penalty rounds
         // to 0 and no factor is added.
@@ -151,7 +151,7 @@ public static class HealthEngine
             switch (row.TextKey)
             {
                 case "reallocated_sectors" or "reallocated_nand_blocks" when v > 100:
-                    f.Add(new(FactorKind.ReallocatedSectors, CautionFrom, Severity.Caution) { Value = v, AttributeId = row.Id, AttributeKey = row.TextKey }); break;
+                    f.Add(new(FactorKind.ReallocatedSectors, 35, Severity.Caution) { Value = v, AttributeId = row.Id, AttributeKey = row.TextKey }); break;
                 case "reallocated_sectors" or "reallocated_nand_blocks" when v > 10:
                     f.Add(new(FactorKind.ReallocatedSectors, 15 + (int)(v / 7), Severity.Caution) { Value = v, AttributeId = row.Id, AttributeKey = row.TextKey }); break;
                 case "reallocated_sectors" or "reallocated_nand_blocks":
