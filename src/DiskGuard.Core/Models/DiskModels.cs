@@ -4,10 +4,10 @@
  */
 namespace DiskGuard.Core.Models;
 
-/// <summary>媒体種別。</summary>
+/// <summary>Media kind.</summary>
 public enum MediaKind { Unknown, Hdd, Ssd }
 
-/// <summary>バス種別。</summary>
+/// <summary>Bus kind.</summary>
 public enum BusKind
 {
     /// <summary>
@@ -27,7 +27,7 @@ public enum BusKind
     Other,
 }
 
-/// <summary>ドライブに関する通知の種別。</summary>
+/// <summary>Kind of a notice about a drive.</summary>
 public enum DriveNoticeKind
 {
     /// <summary>
@@ -42,7 +42,7 @@ public enum DriveNoticeKind
     SmartUnsupported,
 }
 
-/// <summary>機能種別。</summary>
+/// <summary>Feature kind.</summary>
 public enum FeatureKind
 {
     Smart,
@@ -62,11 +62,11 @@ public enum FeatureKind
     SelfTest,
 }
 
-/// <summary>暗号化状態（BitLocker）。</summary>
+/// <summary>Encryption state (BitLocker).</summary>
 public enum BitLockerState { Unknown, NotEncrypted, Encrypted, EncryptedLocked, InProgress }
 
-/// <summary>リンク種別。</summary>
+/// <summary>Link kind.</summary>
 public enum LinkKind { Pcie, Sata }
 
-/// <summary>パーティション方式。</summary>
+/// <summary>Partition style.</summary>
 public enum PartitionStyle { Raw, Mbr, Gpt }
