@@ -11,7 +11,7 @@ using DiskGuard.Core.Models;
 namespace DiskGuard.Core.Health;
 
 /// <summary>
-/// ADR-0016 alert rules, pure over values the scan already produced: a clear status
+/// Alert rules, pure over values the scan already produced: a clear status
 /// worsening, new bad sectors, and an exceeded temperature limit. What this decides
 /// here is only WHAT to say. The clock and the record of earlier events come from the
 /// caller; temperature alerts are held back until <see cref="AlertLimits.TemperatureRepeat"/>
@@ -56,7 +56,7 @@ public static class AlertEvaluator
             alerts.Add(Build(AlertKind.StatusWorsened) with { From = from, To = health.Status });
         }
 
-        // Temperature at the per-class limit (HDD vs SSD/NVMe), with the ADR-0016
+        // Temperature at the per-class limit (HDD vs SSD/NVMe), with the
         // quiet period between events.
         if (metrics.TemperatureCelsius is { } celsius)
         {

@@ -9,7 +9,7 @@ using DiskGuard.Core.Models;
 
 namespace DiskGuard.Core.Health;
 
-/// <summary>What a notification is about (ADR-0016: instrukcje i alerty, bez chmury).</summary>
+/// <summary>What a notification is about.</summary>
 public enum AlertKind
 {
     /// <summary>The assessment clearly worsened (OK → Attention / Bad).</summary>
@@ -23,7 +23,7 @@ public enum AlertKind
 }
 
 /// <summary>
-/// A decided alert. <see cref="EventKey"/> feeds the ADR-0016 anti-spam gate
+/// A decided alert. <see cref="EventKey"/> feeds the anti-spam gate
 /// (at most one known event per drive and six hours) — identical for a value that
 /// merely wobbles around the limit, different again for a new attribute or a
 /// different status.
@@ -77,7 +77,7 @@ public sealed record DriveAlert
     public int? LimitCelsius { get; init; }
 
     /// <summary>
-    /// The anti-spam key (ADR-0016): the state the user already knows about this drive.
+    /// The anti-spam key: the state the user already knows about this drive.
     /// Raw <see cref="AttributeKey"/> for new errors keeps language in the renderer;
     /// status events reuse the status name, temperature events share one
     /// key so jitter between 41 °C and 42 °C reports once.
@@ -92,7 +92,7 @@ public sealed record DriveAlert
 
 /// <summary>
 /// Thresholds for temperature alerts. Defaults are fixed product policy: 55 °C for
-/// HDD and 70 °C for SSD (ADR-0016) and a quiet period of six hours for one known
+/// HDD and 70 °C for SSD and a quiet period of six hours for one known
 /// temperature event, so repeated checks above the limit do not nag.
 /// </summary>
 public sealed record AlertLimits

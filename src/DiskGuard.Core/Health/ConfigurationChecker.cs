@@ -25,12 +25,12 @@ public sealed record ConfigFinding(FindingKind Kind, Severity Severity)
 }
 
 /// <summary>
-/// Configuration health (SCORING.md §9). Informational by default; warnings unless physical
+/// Configuration health. Informational by default; warnings unless physical
 /// evidence shows unnecessary wear. No penalty for cache/TRIM features unsupported by the hardware.
 /// </summary>
 public static class ConfigurationChecker
 {
-    /// <summary>SCORING.md §9.4 "high fixed-disk used percentage".</summary>
+    /// <summary>The "high fixed-disk used percentage".</summary>
     public const double NearlyFullPercent = 90.0;
 
     public static IReadOnlyList<ConfigFinding> Check(PhysicalDrive drive)
@@ -39,7 +39,7 @@ public static class ConfigurationChecker
         // An NVMe bus counts as solid state even when Media is not reported as Ssd.
         bool solidState = drive.Media == MediaKind.Ssd || drive.Bus == BusKind.Nvme;
 
-        // SCORING.md §9.1 — speed shortfall
+        // Speed shortfall
         var link = drive.Identity?.Link;
         if (link is not null && link.IsDegraded)
         {
@@ -56,14 +56,14 @@ public static class ConfigurationChecker
             });
         }
 
-        // SCORING.md §9.2 — TRIM explicitly off on a *fixed* SSD
+        // TRIM explicitly off on a *fixed* SSD
         if (solidState && drive.TrimEnabled == false && drive.Bus != BusKind.Usb)
         {
             // An off flag behind a USB enclosure is not actionable.
             results.Add(new ConfigFinding(FindingKind.TrimDisabled, Severity.Watch));
         }
 
-        // SCORING.md §9.3 — partition boundary misalignment
+        // Partition boundary misalignment
         foreach (var partition in drive.Partitions.Where(p => p.Length > 0 && !p.IsAligned4K))
         {
             // Zero-length partitions are filtered out above, and each remaining misaligned
@@ -75,7 +75,7 @@ public static class ConfigurationChecker
             });
         }
 
-        // SCORING.md §9.5 — write caching disabled
+        // Write caching disabled
         if (drive.WriteCacheEnabled == false)
         {
             // Both variants are Info. A drive that is removable or on USB gets the removable kind.
@@ -84,7 +84,7 @@ public static class ConfigurationChecker
                 : new ConfigFinding(FindingKind.WriteCacheDisabled, Severity.Info));
         }
 
-        // SCORING.md §9.4 — fixed-SSD nearly full (corroborates endurance; never an emergency alone)
+        // Fixed-SSD nearly full (corroborates endurance; never an emergency alone)
         if (solidState)
         {
             // Volumes with no mount points are skipped.

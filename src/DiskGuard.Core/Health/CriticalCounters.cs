@@ -7,16 +7,16 @@ using DiskGuard.Core.Assessment;
 namespace DiskGuard.Core.Health;
 
 /// <summary>
-/// Extraction of the decoded critical counters used by HealthScorer and the cross-completion
-/// comparison (DiskGuard_State_History_SPEC.md §10.3, §13). Keys are the lowercase snake_case
+/// Extraction of the decoded critical counters used by HealthEngine and the cross-completion
+/// comparison. Keys are the lowercase snake_case
 /// identifiers also used in persisted observations — the same decodes DiskGuard's own scoring
 /// consumes, never an independent interpretation.
 /// </summary>
 public static class CriticalCounters
 {
     /// <summary>
-    /// Every key the tracker may persist, verbatim strings (DiskGuard_State_History_SPEC.md
-    /// §10.3). Deliberately spans ATA and NVMe counters.
+    /// Every key the tracker may persist, verbatim strings. Deliberately spans ATA and NVMe
+    /// counters.
     /// </summary>
     public static readonly IReadOnlySet<string> Keys = new HashSet<string>(StringComparer.Ordinal)
     {
@@ -32,7 +32,7 @@ public static class CriticalCounters
         {
             if (!Keys.Contains(row.TextKey) || counters.ContainsKey(row.TextKey))
             {
-                continue; // first qualifying row wins (§10.3)
+                continue; // first qualifying row wins
             }
             var count = row.Decoded.SignificantCount;
             // A SignificantCount above ulong.MaxValue is clamped to ulong.MaxValue rather than

@@ -10,7 +10,7 @@ using DiskGuard.Core.Smart;
 
 namespace DiskGuard.Core.Health;
 
-/// <summary>HealthEngine — TPRD §5.2/§5.3. Penalties are explainable; no factor is hidden. Integer penalties
+/// <summary>Penalties are explainable; no factor is hidden. Integer penalties
 /// are subtracted from 100 and the score is clamped to 0–100; the worst factor severity wins over the numeric band.</summary>
 public static class HealthEngine
 {

@@ -6,7 +6,7 @@ using DiskGuard.Core.Assessment;
 
 namespace DiskGuard.Core.Health;
 
-/// <summary>One deduction from the score. Kind must be a localization key, never English text (TPRD §15.5.1).</summary>
+/// <summary>One deduction from the score. Kind must be a localization key, never English text.</summary>
 public sealed record HealthFactor(FactorKind Kind, int Penalty, Severity Severity)
 {
     public long Value { get; init; }

@@ -19,7 +19,7 @@ public sealed record HealthResult
     public IReadOnlyList<HealthFactor> Factors { get; init; } = Array.Empty<HealthFactor>();
     public LifetimeEstimate? Lifetime { get; init; }
 
-    /// <summary>Decoded critical counters by SCORING.md name (significant portion only).</summary>
+    /// <summary>Decoded critical counters by key (significant portion only).</summary>
     public IReadOnlyDictionary<string, ulong> Counters { get; init; } = new Dictionary<string, ulong>();
 
     /// <summary>

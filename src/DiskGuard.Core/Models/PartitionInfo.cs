@@ -6,7 +6,7 @@ namespace DiskGuard.Core.Models;
 
 /// <summary>
 /// One partition of a physical drive; <see cref="StartingOffset"/> drives the
-/// alignment finding (ADR-0006: no exact-allocator-unit promise).
+/// alignment finding (no exact-allocator-unit promise).
 /// </summary>
 public sealed record PartitionInfo(int Number, long StartingOffset, long Length)
 {

@@ -6,7 +6,7 @@
 namespace DiskGuard.Core.Models;
 
 /// <summary>
-/// Where a drive stands on INSIDER-level monitoring (ADR-0002 "Surface Pro drives" —
+/// Where a drive stands on INSIDER-level monitoring ("Surface Pro drives" —
 /// honest empty state). <see cref="Detected"/> means readings are available; the other
 /// values carry why a Surface machine's drives read nothing, so the UI can show a
 /// specific, actionable note instead of zeros.

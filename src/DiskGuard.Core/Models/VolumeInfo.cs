@@ -8,7 +8,7 @@ namespace DiskGuard.Core.Models;
 /// <summary>
 /// A mounted volume with the attributes BitLocker risk logic needs. Enumeration fills
 /// the path and mount points; the size and BitLocker platforms fill the rest, so the safety
-/// engine never depends on OS code (ADR-0002 seams).
+/// engine never depends on OS code.
 /// </summary>
 public sealed record VolumeInfo(string VolumeGuidPath, IReadOnlyList<string> MountPoints)
 {
