@@ -7,6 +7,7 @@
  * beyond the arguments is read.
  */
 using DiskGuard.Core.Assessment;
+using DiskGuard.Core.Decoding;
 
 namespace DiskGuard.Core.Health;
 
@@ -86,7 +87,7 @@ public static class LifetimeEstimator
 
         // Decimal terabytes are used, so 2.5e12 bytes becomes 2.5; a missing counter stays null so
         // the following check can tell no data from zero.
-        double? writtenTbytes = metrics.HostBytesWritten is { } written ? (double)written / 1e12 : null;
+        double? writtenTbytes = metrics.HostBytesWritten is { } written ? (double)written / ByteSize.TB : null;
         // Wear used is the complement of life remaining, so 93 percent remaining gives 7 percent
         // used.
         double? used = metrics.LifeRemainingPercent is { } l ? 100 - l : null;
@@ -104,7 +105,7 @@ public static class LifetimeEstimator
             : null;
 
         double? tbPerDay = null;
-        double? yearsByWear = null;
+        double? wearPerDay = null;
         var basis = EstimateBasis.PowerOnHours;
         // Points are oldest first, so the span is last minus first timestamp; one or no points
         // gives 0, which never reaches MinHistoryDays.
@@ -119,7 +120,7 @@ public static class LifetimeEstimator
             // Bytes are scaled to terabytes before fitting, so the slope is used directly as
             // terabytes per day.
             var tbFit = TrendAnalyzer.FitOverDays(
-                history.Points, p => p.HostWrittenBytes is { } bytes ? bytes / 1e12 : null);
+                history.Points, p => p.HostWrittenBytes is { } bytes ? bytes / ByteSize.TB : null);
             var wearFit = TrendAnalyzer.FitOverDays(history.Points, p => p.WearUsedPercent);
 
             // A zero slope is accepted and marks the basis as History, which skips the fallback
@@ -132,19 +133,18 @@ public static class LifetimeEstimator
             // Wear must strictly rise to count; a flat or falling wear fit leaves the wear rate
             // unset, and the fallback will not fill it when the write fit succeeded.
             if (wearFit is not null && wearFit.Slope > 0)
-                yearsByWear = wearFit.Slope; // percent per day
+                wearPerDay = wearFit.Slope; // percent per day
         }
 
         // Fallback: average over power-on hours.
         if (tbPerDay is null &&
-            metrics.PowerOnHours is { } pohRaw && pohRaw > 0)
+            metrics.PowerOnHours is { } poh && poh > 0)
         {
-            ulong poh = pohRaw;
             // Average over assumed active days: 5 TB over 2000 hours gives 5 / 2000 * 8 = 0.02 TB
             // per day, and the wear rate below is percent per day the same way.
             tbPerDay = writtenTbytes.Value / poh * AssumedHoursPerDay;
             if (used is not null && used.Value > 0)
-                yearsByWear = used.Value / poh * AssumedHoursPerDay;
+                wearPerDay = used.Value / poh * AssumedHoursPerDay;
         }
 
         // Remaining budget over yearly writes: 597.5 TB / (0.02 * 365.25) ≈ 81.8 years.
@@ -154,8 +154,8 @@ public static class LifetimeEstimator
 
         // Remaining wear over yearly wear: with 7 percent used at 0.028 percent per day, 93 /
         // (0.028 * 365.25) ≈ 9.1 years.
-        double? yearsByWearFinal = used is not null && yearsByWear is > 0
-            ? Math.Max(0, 100.0 - used.Value) / (yearsByWear.Value * 365.25)
+        double? yearsByWearFinal = used is not null && wearPerDay is > 0
+            ? Math.Max(0, 100.0 - used.Value) / (wearPerDay.Value * 365.25)
             : null;
 
         // The pessimistic estimate wins; in the example above 9.1 years from wear beats 81.8 from
