@@ -1,7 +1,6 @@
 /*
- * Enumerations that classify drives and volumes for the health models. The first member of each is
- * Unknown, so it is the zero default. In the alert rules, MediaKind and BusKind together pick the
- * temperature limit.
+ * The enumeration that tells whether a drive's readings are available, and why not. Its first
+ * member is Unknown, so it is the zero default.
  */
 namespace DiskGuard.Core.Models;
 
