@@ -278,7 +278,7 @@ public sealed partial class DriveViewModel : ObservableObject
         // the power-on-hours text.
         var basis = life.Basis == EstimateBasis.History
             ? l.Format("Life_Basis_History", Math.Round(life.HistoryDays).ToString("N0", l.Culture))
-            : l.Format("Life_Basis_PowerOnHours", 8d);
+            : l.Format("Life_Basis_PowerOnHours", LifetimeEstimator.AssumedHoursPerDay);
         // The limiting cause is only named when a year figure exists, and it carries its own
         // leading space so the join stays single-spaced. The disclaimer is always appended.
         var limited = life.YearsRemaining is null ? "" : " " +
@@ -345,8 +345,8 @@ public sealed partial class DriveViewModel : ObservableObject
         foreach (var notice in Drive.Notices)
         {
             var (kind, glyph) = notice.Kind is DriveNoticeKind.SmartUnsupported or DriveNoticeKind.NotElevated
-                ? ("Unknown", "\uE9CE")
-                : ("Info", "\uE946");
+                ? ("Unknown", StatusVisuals.GlyphUnknown)
+                : ("Info", StatusVisuals.GlyphInfo);
             result.Add(new NoticeItem(kind, glyph, l[$"Notice_{notice.Kind}"], notice.Detail));
         }
         return result;
