@@ -359,15 +359,13 @@ public sealed partial class BenchmarkViewModel : ObservableObject
         {
             // The engine's required and available byte counts are reported in the same format as
             // the pre-start space warning.
-            var text = l.Format("Bench_NotEnoughSpace", _formatter.DataAmountShort(ex.Required), _formatter.DataAmountShort(ex.Available));
-            MessageText = text;
+            MessageText = l.Format("Bench_NotEnoughSpace", _formatter.DataAmountShort(ex.Required), _formatter.DataAmountShort(ex.Available));
             MessageKey = "Caution";
         }
         catch (Exception ex) when (ex is IOException or ArgumentOutOfRangeException or UnauthorizedAccessException)
         {
             _logger.LogError(ex, "Benchmark failed");
-            var text = l.Format("Bench_AbortError", ex.Message);
-            MessageText = text;
+            MessageText = l.Format("Bench_AbortError", ex.Message);
             MessageKey = "Caution";
         }
         finally
@@ -546,14 +544,14 @@ public sealed partial class BenchmarkViewModel : ObservableObject
             var old = previous?.Find(kind, dir);
             // The baseline is the older run's median speed, taken only if that test has at least
             // one run; otherwise the change is unknown.
-            double? change = old is { Runs: [_, ..] } ? old.Median.MegabytesPerSecond : null;
-            var change2 = BenchmarkStatistics.ChangePercent(m.MegabytesPerSecond, change);
+            double? baseline = old is { Runs: [_, ..] } ? old.Median.MegabytesPerSecond : null;
+            var change = BenchmarkStatistics.ChangePercent(m.MegabytesPerSecond, baseline);
             // The format gives "+3.2 %" for 3.24, "−7.5 %" with a true minus sign for −7.5, and
             // "±0.0 %" for zero.
-            var changeText = change2 is { } c ? string.Format(l.Culture, "{0:+0.0;−0.0;±0.0} %", c) : null;
+            var changeText = change is { } c ? string.Format(l.Culture, "{0:+0.0;−0.0;±0.0} %", c) : null;
 
             // ≥ −5 % within normal variance, −5…−20 % watch, darker beyond.
-            var changeKey = change2 is not { } pct ? "Unknown" : pct >= -5 ? "Good" : pct >= -20 ? "Watch" : "Caution";
+            var changeKey = change is not { } pct ? "Unknown" : pct >= -5 ? "Good" : pct >= -20 ? "Watch" : "Caution";
             // Speeds of 100 MB/s or more drop the decimal, so 523.4 shows as 523 and 42.37 as
             // 42.4.
             return new BenchmarkCell(
