@@ -79,9 +79,9 @@ public partial class MainWindow : System.Windows.Window
         // summary feed the effects.
         viewModel.Benchmark.NewRecord += (_, mbps) =>
         {
-            var culture = LocalizationManager.Instance;
-            LevelUp.Show(culture["Pixel_LevelUp"],
-                culture.Format("Pixel_NewRecord", mbps.ToString("N0", culture.Culture)));
+            var l = LocalizationManager.Instance;
+            LevelUp.Show(l["Pixel_LevelUp"],
+                l.Format("Pixel_NewRecord", mbps.ToString("N0", l.Culture)));
             if (effects["LevelUp"])
             {
                 DiskGuard.App.Controls.Chiptune.LevelUp();
