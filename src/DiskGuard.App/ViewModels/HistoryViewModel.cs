@@ -138,7 +138,7 @@ public sealed partial class HistoryViewModel : ObservableObject
     {
         var text = Paint("Color.TextSecondary");
         var grid = Paint("Color.Border");
-        var axisColor = ColorOf("Color.Accent");
+        var temperatureColor = ColorOf("Color.Accent");
         var writeColor = ColorOf("Color.Info");
         var scoreColor = ColorOf("Color.Good");
         var outlierColor = ColorOf("Color.Caution");
@@ -162,9 +162,9 @@ public sealed partial class HistoryViewModel : ObservableObject
                 GeometrySize = temps.Count < 40 ? 6 : 0,
                 LineSmoothness = 0,
                 Fill = null,
-                Stroke = new SolidColorPaint(axisColor, 2),
-                GeometryStroke = new SolidColorPaint(axisColor, 2),
-                GeometryFill = new SolidColorPaint(axisColor),
+                Stroke = new SolidColorPaint(temperatureColor, 2),
+                GeometryStroke = new SolidColorPaint(temperatureColor, 2),
+                GeometryFill = new SolidColorPaint(temperatureColor),
             },
             new ScatterSeries<DateTimePoint>
             {
@@ -292,7 +292,6 @@ public sealed partial class HistoryViewModel : ObservableObject
     private static SolidColorPaint Paint(string key)
     {
         // These paints serve axis labels and separators, drawn at a thickness of 1.
-        var p = new SolidColorPaint(ColorOf(key)) { StrokeThickness = 1 };
-        return p;
+        return new SolidColorPaint(ColorOf(key)) { StrokeThickness = 1 };
     }
 }
