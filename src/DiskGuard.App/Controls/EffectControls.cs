@@ -149,10 +149,10 @@ public sealed class HealthBadge : EffectElement
             {
                 // Watch stays fully opaque, while other statuses pulse in alpha between 0.1 and
                 // 1.0 following sin(Time × 5).
-                var accent = StatusKey == "Watch" ? 1.0 : 0.55 + 0.45 * Math.Sin(Time * 5);
+                var opacity = StatusKey == "Watch" ? 1.0 : 0.55 + 0.45 * Math.Sin(Time * 5);
                 var color = StatusKey == "Watch" ? ThemeColor("Watch", Colors.Orange) : ThemeColor("Critical", Colors.Red);
                 DrawArc(dc, center, radius, 0, fraction,
-                    new Pen(new SolidColorBrush(Alpha(color, accent)), stroke)
+                    new Pen(new SolidColorBrush(Alpha(color, opacity)), stroke)
                     { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round });
             }
         }

@@ -158,10 +158,10 @@ public sealed class OrbitView : EffectElement
 
             var a = _angle.GetValueOrDefault(d.Index, d.Index * 1.7);
             var p = new Point(centre.X + r * Math.Cos(a), centre.Y + ey * Math.Sin(a));
-            var tbGb = d.Drive.CapacityBytes / 1e9;
+            var capacityGb = d.Drive.CapacityBytes / 1e9;
             // Sphere radius grows with the log of capacity in GB, from 6 (1 GB or less) to 18
             // (30,000 GB or more); 1,000 GB gives about 14.
-            var rr = 6 + 12 * Math.Clamp(Math.Log10(Math.Max(1, tbGb)) / Math.Log10(30000), 0, 1);
+            var rr = 6 + 12 * Math.Clamp(Math.Log10(Math.Max(1, capacityGb)) / Math.Log10(30000), 0, 1);
             var c = ThemeColor(d.StatusKey, Colors.Gray);
             // The highlight raises each channel of the status colour by 80, capped at 255, and
             // sits toward the upper left.

@@ -44,7 +44,7 @@ public sealed class SectorMap : FrameworkElement
 
     protected override Size MeasureOverride(Size availableSize)
     {
-        var width = double.IsInfinity(availableSize.Width) ? 800f : availableSize.Width;
+        var width = double.IsInfinity(availableSize.Width) ? 800 : availableSize.Width;
         int n = Map?.Count ?? 0;
         // For example, 100 regions in 11 columns need ceil(9.09) = 10 rows, so the height is 10 ×
         // 8.5 = 85.
